@@ -35,7 +35,7 @@ namespace InvoicePrint.Plugin
             MemoryStream fs = new MemoryStream();
             // Letter page. The negative left margin pulls content 30pt toward the left edge, and
             // the 58pt top margin sets where the cheque face starts.
-            Document chkDocument = new Document(PageSize.LETTER, -30, 0, 58, 0);
+            Document chkDocument = new Document(PageSize.Letter, -30, 0, 58, 0);
 
         
 
@@ -44,7 +44,7 @@ namespace InvoicePrint.Plugin
             chkDocument.Open();
 
             MemoryStream fsExtra = new MemoryStream();
-            Document chkDocumentExtra = new Document(PageSize.LETTER, -30, 0, 58, 0);
+            Document chkDocumentExtra = new Document(PageSize.Letter, -30, 0, 58, 0);
 
             StringReader readerExtra = new StringReader("");
             PdfWriter chkWriterExtra = PdfWriter.GetInstance(chkDocumentExtra, fsExtra);
