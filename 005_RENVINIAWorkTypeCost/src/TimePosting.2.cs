@@ -106,6 +106,92 @@ namespace RENVINIAWorkTypeCost
 
         #region Updating Billing line Items
 
+        /// <summary>
+        /// Adds the approved time posting's actual billable minutes, as hours, to the Active billing
+        /// line item with the same parents, or creates that line, and links the posting to it.
+        /// </summary>
+        /// <param name="service"></param>
+        /// <param name="ent"></param>
+        /// <param name="dblHours">hours already counted for the posting, to which its own are added</param>
+        /// <param name="tracer"></param>
+        /// <param name="context"></param>
+        /// <param name="customerType"></param>
+        public void CreateBillingLineItem(IOrganizationService service, mtctb_timeposting ent, decimal dblHours, ITracingService tracer, IPluginExecutionContext context, int customerType)
+        {
+            if (ent.mtctb_actualbillablehours != null)
+                dblHours += Convert.ToDecimal(ent.mtctb_actualbillablehours.Value) / 60;
+            QueryExpression oQE = new QueryExpression(mtctb_billinglineitems.EntityLogicalName);
+            oQE.ColumnSet = new ColumnSet(true);
+            oQE.Criteria.AddCondition(mtctb_billinglineitems.Fields.StatusCode, ConditionOperator.Equal, (int)mtctb_billinglineitems_StatusCode.Active);
+            Entity bli = service.RetrieveMultiple(oQE).Entities.FirstOrDefault(b => checkTimepost(b, ent, customerType));
+            if (bli != null)
+            {
+                Entity bliRecord = new Entity(mtctb_billinglineitems.EntityLogicalName);
+                bliRecord.Id = bli.Id;
+                bliRecord[mtctb_billinglineitems.Fields.mtctb_totalhours] = bli.GetAttributeValue<decimal>(mtctb_billinglineitems.Fields.mtctb_totalhours) + dblHours;
+                service.Update(bliRecord);
+                tracer.Trace("Billing line item grown: " + bli.Id);
+            }
+            else
+            {
+                // The new line carries the posting's parents in the fields checkTimepost compares,
+                // so the next matching posting finds it.
+                bli = new Entity(mtctb_billinglineitems.EntityLogicalName);
+                bli[mtctb_billinglineitems.Fields.mtctb_name] = ent.GetAttributeValue<string>(mtctb_timeposting.Fields.mtctb_name);
+                if (ent.Contains(mtctb_timeposting.Fields.mtctb_projectId))
+                    bli[mtctb_billinglineitems.Fields.mtctb_project] = ent.mtctb_projectid;
+                if (ent.Contains(mtctb_timeposting.Fields.mtctb_projecttaskid))
+                    bli[mtctb_billinglineitems.Fields.mtctb_projecttask] = ent.mtctb_projecttaskid;
+                if (ent.Contains(mtctb_timeposting.Fields.mtctb_caseid))
+                    bli[mtctb_billinglineitems.Fields.mtctb_caseid] = ent[mtctb_timeposting.Fields.mtctb_caseid];
+                if (customerType != 3)
+                {
+                    if (ent.Contains(mtctb_timeposting.Fields.mtctb_accountId))
+                        bli[mtctb_billinglineitems.Fields.mtc_account] = ent[mtctb_timeposting.Fields.mtctb_accountId];
+                    else if (ent.Contains(mtctb_timeposting.Fields.mtctb_contactid))
+                        bli[mtctb_billinglineitems.Fields.mtc_contactid] = ent.mtctb_contactid;
+                }
+                else
+                {
+                    if (ent.Contains(mtctb_timeposting.Fields.mtctb_accounttnb))
+                        bli[mtctb_billinglineitems.Fields.mtctb_accounttnb] = ent.mtctb_accounttnb;
+                    else if (ent.Contains(mtctb_timeposting.Fields.mtctb_contacttnb))
+                        bli[mtctb_billinglineitems.Fields.mtctb_contacttnb] = ent.mtctb_contacttnb;
+                }
+                // The per hour cost is the price of the posting's work type on its job task, else
+                // on its job; without such a work type cost row the line has no cost.
+                EntityReference workType = ent.GetAttributeValue<EntityReference>(mtctb_timeposting.Fields.mtctb_worktypeid);
+                Money price = GetWorkTypePrice(service, workType, "mtctb_jobtaskid", ent.mtctb_projecttaskid) ?? GetWorkTypePrice(service, workType, "mtctb_jobid", ent.mtctb_projectid);
+                if (price != null)
+                    bli[mtctb_billinglineitems.Fields.mtctb_perhourcost] = price;
+                bli[mtctb_billinglineitems.Fields.mtctb_totalhours] = dblHours;
+                bli[mtctb_billinglineitems.Fields.mtctb_timeposting] = new EntityReference(mtctb_timeposting.EntityLogicalName, ent.Id);
+                bli[mtctb_billinglineitems.Fields.StatusCode] = new OptionSetValue((int)mtctb_billinglineitems_StatusCode.Active);
+                bli.Id = service.Create(bli);
+                tracer.Trace("Billing line item created: " + bli.Id);
+            }
+            Entity timePost = new Entity(mtctb_timeposting.EntityLogicalName);
+            timePost.Id = ent.Id;
+            timePost[mtctb_timeposting.Fields.mtctb_billinglineitem] = new EntityReference(mtctb_billinglineitems.EntityLogicalName, bli.Id);
+            service.Update(timePost);
+        }
+
+        /// <summary>
+        /// Price of the first work type cost row for the work type whose parentField is the given
+        /// job or job task; null when either is missing or no row exists.
+        /// </summary>
+        private Money GetWorkTypePrice(IOrganizationService service, EntityReference workType, string parentField, EntityReference parent)
+        {
+            if (workType == null || parent == null)
+                return null;
+            QueryExpression oQE = new QueryExpression(mtctb_worktypecost.EntityLogicalName);
+            oQE.ColumnSet = new ColumnSet("mtctb_price");
+            oQE.Criteria.AddCondition("mtctb_worktype", ConditionOperator.Equal, workType.Id);
+            oQE.Criteria.AddCondition(parentField, ConditionOperator.Equal, parent.Id);
+            Entity wtc = service.RetrieveMultiple(oQE).Entities.FirstOrDefault();
+            return wtc == null ? null : wtc.GetAttributeValue<Money>("mtctb_price");
+        }
+
         #endregion
 
         #region Update and Delete Operations on Billing Line Item
