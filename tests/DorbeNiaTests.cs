@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using DorbeNia;
+using Microsoft.Xrm.Sdk;
+using Xunit;
+using static PluginTests.Arrange;
+
+namespace PluginTests
+{
+    public class DorbeNiaTests
+    {
+        static readonly Guid Job = Guid.NewGuid(), TaskA = Guid.NewGuid(), TaskB = Guid.NewGuid(), Settings = Guid.NewGuid(), Resource = Guid.NewGuid();
+
+        [Fact]
+        public void A_new_estimate_copies_the_job_tasks_their_resources_and_dependencies_into_baselines()
+        {
+            var org = Seed(Licence("lantebex"),
+                Rec("mtctb_projecttask", TaskA, new { mtctb_name = "A", mtctb_projectid = Ref("mtctb_project", Job), mtctb_estimatedhours = 16m,
+                    mtctb_startdate = new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc), mtctb_enddate = new DateTime(2026, 3, 3, 20, 0, 0, DateTimeKind.Utc) }),
+                Rec("mtctb_projecttask", TaskB, new { mtctb_name = "B", mtctb_projectid = Ref("mtctb_project", Job) }),
+                Rec("mtctb_jobtaskresource", Guid.NewGuid(), new { mtctb_jobtask = Ref("mtctb_projecttask", TaskA), mtctb_units = 2m,
+                    mtctb_resource = new EntityReference("mtctb_resource", Resource) { Name = "Ann" } }),
+                Rec("mtctb_jobtaskdependencie", Guid.NewGuid(), new { mtctb_from = Ref("mtctb_projecttask", TaskA), mtctb_to = Ref("mtctb_projecttask", TaskB) }));
+
+            org.Run(new CreateBaselines(), "Create", Rec("mtctb_estimate", Guid.NewGuid(), new { mtctb_projectid = Ref("mtctb_project", Job) }));
+
+            var baselines = org.All("mtctb_estimatelineitems").ToDictionary(b => b.Value<Guid>("mtctb_projecttaskid"));
+            Assert.Equal(16m, baselines[TaskA].Value<decimal>("mtctb_hours"));
+            Assert.Equal(2.5, baselines[TaskA].Value<double>("mtctb_days"));
+            Entity resource = org.All("mtctb_jobtaskresource").Single(r => r.Contains("mtctb_baseline"));
+            Assert.Equal(baselines[TaskA].Id, resource.Value<Guid>("mtctb_baseline"));
+            Assert.Equal("Ann", resource.Value<string>("mtctb_name"));
+            Entity dependency = Assert.Single(org.All("mtctb_baselinedependencie"));
+            Assert.Equal(baselines[TaskA].Id, dependency.Value<Guid>("mtctb_from"));
+            Assert.Equal(baselines[TaskB].Id, dependency.Value<Guid>("mtctb_to"));
+        }
+
+        [Fact]
+        public void The_first_settings_record_is_created_and_a_second_one_is_refused()
+        {
+            var org = Seed(Licence("lantebex")).Run(new RENVINIASettingsPlugin(), "Create", Rec("mtctb_timeandbillingsettings", Settings), stage: 20);
+            Assert.Single(org.All("mtctb_timeandbillingsettings"));
+
+            var refused = Assert.Throws<InvalidPluginExecutionException>(() => org.Run(new RENVINIASettingsPlugin(), "Create", Rec("mtctb_timeandbillingsettings", Guid.NewGuid()), stage: 20));
+            Assert.Equal("Cannot Create morethan One record", refused.Message);
+        }
+
+        [Theory]
+        [InlineData(1, 3, "mtctb_account", "mtctb_accountid", "mtctb_accounttnb", false)]
+        [InlineData(3, 1, "account", "mtctb_accounttnb", "mtctb_accountid", true)]
+        public void A_changed_customer_type_rewrites_the_sitemap_and_renames_the_customer_columns_of_views(int before, int after, string accounts, string oldColumn, string newColumn, bool caseLink)
+        {
+            var org = Seed(Licence("lantebex"),
+                Rec("mtctb_timeandbillingsettings", Settings, new { mtctb_customertype = new OptionSetValue(after) }),
+                Rec("sitemap", Guid.NewGuid(), new { sitemapxml = "<SiteMap><Area Id='TimeandBilling'><Group Id='Customers' /><Group Id='TimeandBilling' /></Area></SiteMap>" }),
+                Rec("savedquery", Guid.NewGuid(), new { returnedtypecode = "mtctb_timeposting", fetchxml = $"<attribute name='{oldColumn}' />", layoutxml = $"<cell name='{oldColumn}' />" }));
+
+            org.Run(new SiteMapUpdate(), "Update", Rec("mtctb_timeandbillingsettings", Settings),
+                arrange: c => c.PreEntityImages["PreImage"] = Rec("mtctb_timeandbillingsettings", Settings, new { mtctb_customertype = new OptionSetValue(before) }));
+
+            string sitemap = org.All("sitemap").Single().Value<string>("sitemapxml");
+            Assert.Contains($"Id=\"nav_accts\" Entity=\"{accounts}\"", sitemap);
+            Assert.Equal(caseLink, sitemap.Contains("Entity=\"incident\""));
+            Entity view = org.All("savedquery").Single();
+            Assert.Equal($"<attribute name='{newColumn}' />", view.Value<string>("fetchxml"));
+            Assert.Equal($"<cell name='{newColumn}' />", view.Value<string>("layoutxml"));
+        }
+
+        [Fact]
+        public void A_job_given_a_template_gets_its_tasks_with_parents_dates_and_dependencies()
+        {
+            Guid template = Guid.NewGuid(), parent = Guid.NewGuid(), child = Guid.NewGuid();
+            var org = Seed(Licence("lantebex"), Rec("mtctb_projecttemplate", template),
+                Rec("mtctb_jobtasktemplate", child, new { mtctb_name = "Design", mtctb_jobtemplate = Ref("mtctb_projecttemplate", template), mtctb_parentjobtasktemplate = Ref("mtctb_jobtasktemplate", parent), mtctb_estimatedhours = 12m }),
+                Rec("mtctb_jobtasktemplate", parent, new { mtctb_name = "Phase 1", mtctb_jobtemplate = Ref("mtctb_projecttemplate", template), mtctb_offset = 2, mtctb_duration = 3 }),
+                Rec("mtctb_jobtasktemplatedependency", Guid.NewGuid(), new { mtctb_type = new OptionSetValue(2), mtctb_lag = 1, mtctb_from = Ref("mtctb_jobtasktemplate", parent), mtctb_to = Ref("mtctb_jobtasktemplate", child) }));
+
+            org.Run(new TemplatesonJobCreation(), "Create", Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", template) }));
+
+            var tasks = org.All("mtctb_projecttask").ToDictionary(t => t.Value<string>("mtctb_name"));
+            Assert.All(tasks.Values, t => Assert.Equal(Job, t.Value<Guid>("mtctb_projectid")));
+            Assert.Equal(tasks["Phase 1"].Id, tasks["Design"].Value<Guid>("mtctb_parentjobtask"));
+            Assert.Equal(12m, tasks["Design"].Value<decimal>("mtctb_estimatedhours"));
+            Assert.Equal(DateTime.UtcNow.Date.AddDays(2), tasks["Phase 1"].Value<DateTime>("mtctb_startdate").Date);
+            Assert.Equal(3, (tasks["Phase 1"].Value<DateTime>("mtctb_enddate") - tasks["Phase 1"].Value<DateTime>("mtctb_startdate")).TotalDays, 3);
+            Entity dependency = Assert.Single(org.All("mtctb_jobtaskdependencie"));
+            Assert.Equal(tasks["Phase 1"].Id, dependency.Value<Guid>("mtctb_from"));
+            Assert.Equal(tasks["Design"].Id, dependency.Value<Guid>("mtctb_to"));
+            Assert.Equal(2, dependency.Value<int>("mtctb_type"));
+        }
+
+        static Entity Posting(DateTime date, object hours = null)
+        {
+            Entity posting = Rec("mtctb_timeposting", Guid.NewGuid(), hours);
+            posting["mtctb_resourceid"] = Ref("mtctb_resource", Resource);
+            posting["mtctb_timepostdate"] = date;
+            posting["mtctb_projecttaskid"] = Ref("mtctb_projecttask", TaskA);
+            return posting;
+        }
+
+        [Fact]
+        public void A_new_time_posting_gets_its_actual_billable_hours_as_billable_less_non_billable()
+        {
+            Entity posting = Posting(DateTime.UtcNow.AddDays(-1), new { mtctb_billablehours = 120, mtctb_nonbillablehours = 30 });
+            var org = Seed(Licence("lantebex"), Rec("mtctb_resource", Resource, new { mtctb_cantimepostforjobtask = true }))
+                .Run(new ValidateTimepostForFutureDates(), "Create", posting, stage: 20);
+
+            Assert.Equal(90, org.Get("mtctb_timeposting", posting.Id).Value<int>("mtctb_actualbillablehours"));
+        }
+
+        [Fact]
+        public void A_time_posting_is_refused_for_a_future_date_or_a_job_task_without_the_resource_privilege()
+        {
+            var future = Assert.Throws<InvalidPluginExecutionException>(() => Seed(Licence("lantebex"), Rec("mtctb_resource", Resource, new { mtctb_cantimepostforjobtask = true }))
+                .Run(new ValidateTimepostForFutureDates(), "Create", Posting(DateTime.Now.AddDays(40)), stage: 20));
+            Assert.Equal("You do not have privilages to time post for future dates", future.Message);
+
+            var jobTask = Assert.Throws<InvalidPluginExecutionException>(() => Seed(Licence("lantebex"), Rec("mtctb_resource", Resource, new { mtctb_cantimepostforfuturedates = true }))
+                .Run(new ValidateTimepostForFutureDates(), "Create", Posting(DateTime.Now.AddDays(40)), stage: 20));
+            Assert.Equal("Do not have privilages to TimePost for JobTask", jobTask.Message);
+        }
+
+        [Fact]
+        public void An_updated_non_billable_time_keeps_the_actual_billable_time_and_sets_billable_to_their_sum()
+        {
+            Entity posting = Posting(DateTime.UtcNow.AddDays(-1), new { mtctb_billablehours = 120, mtctb_nonbillablehours = 30, mtctb_actualbillablehours = 90 });
+            var org = Seed(Licence("lantebex"), posting).Run(new ValidateTimepostForFutureDates(), "Update",
+                Rec("mtctb_timeposting", posting.Id, new { mtctb_nonbillablehours = 60 }), stage: 20, arrange: c => c.PreEntityImages["preimage"] = posting);
+
+            Entity updated = org.Get("mtctb_timeposting", posting.Id);
+            Assert.Equal(90, updated.Value<int>("mtctb_actualbillablehours"));
+            Assert.Equal(150, updated.Value<int>("mtctb_billablehours"));
+        }
+
+        [Fact]
+        public void The_licence_check_refuses_without_a_record_or_with_a_false_flag_and_fails_without_a_flag()
+        {
+            foreach (Entity[] licence in new[] { new Entity[0], new[] { Licence("lantebex", false) } })
+            {
+                var refused = Assert.Throws<InvalidPluginExecutionException>(() => Seed(licence).Run(new ValidateTimepostForFutureDates(), "Create", Posting(DateTime.UtcNow), stage: 20));
+                Assert.Equal("Please Purchase the License From LANTEBEX", refused.Message);
+            }
+            var failed = Assert.Throws<Exception>(() => Seed(Licence("lantebex", null)).Run(new ValidateTimepostForFutureDates(), "Create", Posting(DateTime.UtcNow), stage: 20));
+            Assert.Equal(" Please Purchase the License From LANTEBEX ", failed.Message);
+        }
+    }
+}
