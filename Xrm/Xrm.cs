@@ -152,7 +152,6 @@ namespace Xrm
             public const string mtctb_name = "mtctb_name";
             public const string mtctb_project = "mtctb_project";
             public const string mtctb_projecttask = "mtctb_projecttask";
-            public const string mtctb_projecttaskid = "mtctb_projecttaskid";
             public const string mtctb_caseid = "mtctb_caseid";
             public const string mtc_account = "mtc_account";
             public const string mtc_contactid = "mtc_contactid";

@@ -11,13 +11,13 @@ namespace PluginTests
     {
         static readonly Guid Job = Guid.NewGuid(), Task = Guid.NewGuid(), WorkType = Guid.NewGuid();
 
-        static Entity Posting(Guid id, int minutes)
+        static Entity Posting(Guid id, int minutes, Guid? task = null)
         {
             return Rec("mtctb_timeposting", id, new
             {
                 mtctb_name = "Mockups",
                 mtctb_projectid = Ref("mtctb_project", Job),
-                mtctb_projecttaskid = Ref("mtctb_projecttask", Task),
+                mtctb_projecttaskid = Ref("mtctb_projecttask", task ?? Task),
                 mtctb_worktypeid = Ref("mtctb_worktype", WorkType),
                 mtctb_billablehours = minutes,
                 mtctb_actualbillablehours = minutes,
@@ -78,6 +78,21 @@ namespace PluginTests
             org.Run(new TimePosting(), "SetState", Rec("mtctb_timeposting", posting), state: 1, status: 2);
 
             Assert.Equal(100m, Assert.Single(org.All("mtctb_billinglineitems")).Value<decimal>("mtctb_perhourcost"));
+        }
+
+        [Fact]
+        public void Approved_postings_on_two_tasks_of_one_job_get_a_billing_line_item_each()
+        {
+            Guid first = Guid.NewGuid(), second = Guid.NewGuid(), otherTask = Guid.NewGuid();
+            var org = Seed(Licence("mtc"), Posting(first, 60), Posting(second, 30, otherTask),
+                Rec("mtctb_project", Job, new { mtctb_billingtype = new OptionSetValue(468780004) }),
+                Rec("mtctb_projecttask", Task, new { mtctb_projectid = Ref("mtctb_project", Job) }),
+                Rec("mtctb_projecttask", otherTask, new { mtctb_projectid = Ref("mtctb_project", Job) }));
+
+            org.Run(new TimePosting(), "SetState", Rec("mtctb_timeposting", first), state: 1, status: 2)
+                .Run(new TimePosting(), "SetState", Rec("mtctb_timeposting", second), state: 1, status: 2);
+
+            Assert.Equal(new[] { 0.5m, 1m }, org.All("mtctb_billinglineitems").Select(l => l.Value<decimal>("mtctb_totalhours")).OrderBy(h => h));
         }
 
         [Fact]

@@ -93,7 +93,7 @@ namespace RENVINIAWorkTypeCost
             }
 
             //Project
-            if (!bliexisting.Contains(mtctb_billinglineitems.Fields.mtctb_projecttaskid) && bliexisting.Contains(mtctb_billinglineitems.Fields.mtctb_project) && ent.Contains(mtctb_timeposting.Fields.mtctb_projectId))
+            if (!bliexisting.Contains(mtctb_billinglineitems.Fields.mtctb_projecttask) && bliexisting.Contains(mtctb_billinglineitems.Fields.mtctb_project) && ent.Contains(mtctb_timeposting.Fields.mtctb_projectId))
             {
                 if (((EntityReference)bliexisting.Attributes[mtctb_billinglineitems.Fields.mtctb_project]).Id == ent.mtctb_projectid.Id)
                     blresult = true;
