@@ -32,7 +32,7 @@ namespace PluginTests
         /// </summary>
         public static Entity Licence(string prefix, bool? valid = true)
         {
-            Entity licence = Rec(prefix + "_licensing", Guid.NewGuid(), new { });
+            Entity licence = Rec(prefix + "_licensing", Guid.NewGuid());
             licence[prefix + "_name"] = "TimeNBilling";
             if (valid != null)
                 licence[prefix + "_isvalid"] = valid.Value;
