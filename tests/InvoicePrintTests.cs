@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 using iTextSharp.text.pdf;
 using InvoicePrint.Plugin;
 using Microsoft.Xrm.Sdk;
@@ -22,7 +23,7 @@ namespace PluginTests
                 {
                     Rec("gr_apvendor", vendor, new { gr_vendorname = "Vendor " + i }),
                     Rec("gr_apcheckselectheader", header, new { gr_apselectbatchid = Ref("gr_apcheckselectbatch", Batch), gr_vendorid = Ref("gr_apvendor", vendor),
-                        gr_vendorcheckamount = new Money(1234.5m), gr_entrydate = new DateTime(2026, 3, 5), statecode = new OptionSetValue(0) }),
+                        gr_vendorcheckamount = new Money(7097.2m), gr_entrydate = new DateTime(2026, 3, 5), statecode = new OptionSetValue(0) }),
                 }.Concat(Enumerable.Range(0, lineCounts[i]).Select(n => Rec("gr_apselectlineitem", Guid.NewGuid(), new
                 {
                     gr_transactionidid = Ref("gr_apcheckselectheader", header),
@@ -64,6 +65,8 @@ namespace PluginTests
 
             Assert.Equal(new[] { "March.pdf:2" }, NotePages(org));
             Assert.Equal(org.All("annotation").Single().Id.ToString(), org.Get("gr_apcheckselectbatch", Batch).Value<string>("gr_attachmentid"));
+            var cheque = new PdfReader(Convert.FromBase64String(org.All("annotation").Single().Value<string>("documentbody")));
+            Assert.Contains("(Seven Thousand and Ninety Seven point *", Encoding.Latin1.GetString(cheque.GetPageContent(1)));
         }
     }
 }

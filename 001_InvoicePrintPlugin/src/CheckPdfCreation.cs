@@ -637,7 +637,8 @@ namespace InvoicePrint.Plugin
                     }
                     if (!isDone)
                     {//if transalation is not done, continue...(Recursion comes in now!!)
-                        word = translateWholeNumber(number.Substring(0, pos)) + place + translateWholeNumber(number.Substring(pos));
+                        word = translateWholeNumber(number.Substring(0, pos));
+                        word += (word == "" ? "" : place) + translateWholeNumber(number.Substring(pos));
 
                         if (beginsZero) word = " and " + word.Trim();
 
