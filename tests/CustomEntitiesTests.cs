@@ -26,8 +26,8 @@ namespace PluginTests
                 Rec("mtctb_billinglineitems", BillingLine, new
                 {
                     mtctb_name = "Mockups",
-                    mtctb_perhourcost = new Money(50),
-                    mtctb_totalhours = 8m,
+                    mtctb_perhourcost = new Money(85),
+                    mtctb_totalhours = 7.5m,
                     modifiedon = Modified,
                     mtctb_project = Ref("mtctb_project", Job),
                     mtctb_caseid = Ref("incident", Case),
@@ -39,9 +39,9 @@ namespace PluginTests
 
             Entity line = org.Get("mtctb_invoicedetail", Line);
             Assert.Equal("Mockups", line.Value<string>("mtctb_name"));
-            Assert.Equal(50m, line.Value<decimal>("mtctb_priceperunit"));
-            Assert.Equal(8m, line.Value<decimal>("mtctb_quantity"));
-            Assert.Equal(400m, line.Value<decimal>("mtctb_extendedamount"));
+            Assert.Equal(85m, line.Value<decimal>("mtctb_priceperunit"));
+            Assert.Equal(7.5m, line.Value<decimal>("mtctb_quantity"));
+            Assert.Equal(637.5m, line.Value<decimal>("mtctb_extendedamount"));
             Assert.Equal(2, org.Get("mtctb_billinglineitems", BillingLine).Value<int>("statuscode"));
             Assert.Equal(Modified, org.Get("mtctb_project", Job).Value<DateTime>("mtctb_lastbilled"));
             Assert.False(org.Get("incident", Case).Contains("mtctb_lastbilled"));

@@ -66,7 +66,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 Entity billingLineItem = service.Retrieve("mtctb_billinglineitems", ((EntityReference)invProduct.Attributes["mtctb_billinglineitem"]).Id, new ColumnSet(true));
                                 state = 1;
                                 status = 2;
-                                int totalhours = 0;
+                                decimal totalhours = 0;
                                 decimal perhourcost = 0;
                                 // Name, price and hours are copied only when present and not null,
                                 // so missing source fields leave the line's own values in place.
@@ -95,11 +95,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 if (billingLineItem.Contains("mtctb_totalhours") && billingLineItem.Attributes["mtctb_totalhours"] != null)
                                 {
                                     invProduct.Attributes["mtctb_quantity"] = billingLineItem.Attributes["mtctb_totalhours"];
-                                    // Convert.ToInt32 rounds to the nearest whole number, with
-                                    // halves going to the even number, so 7.5 hours gives 8 and
-                                    // 6.5 gives 6 in the amount, while the quantity keeps the
-                                    // unrounded value.
-                                    totalhours = Convert.ToInt32(billingLineItem.Attributes["mtctb_totalhours"]);
+                                    totalhours = Convert.ToDecimal(billingLineItem.Attributes["mtctb_totalhours"]);
                                     tracingService.Trace("total hours " + totalhours);
                                 }
                                 else
