@@ -89,6 +89,23 @@ namespace PluginTests
             Assert.Equal(2, dependency.Value<int>("mtctb_type"));
         }
 
+        [Fact]
+        public void An_update_copies_template_tasks_only_when_the_job_gets_another_template()
+        {
+            Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+            var org = Seed(Licence("lantebex"), Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) }),
+                Rec("mtctb_projecttemplate", first), Rec("mtctb_projecttemplate", second),
+                Rec("mtctb_jobtasktemplate", Guid.NewGuid(), new { mtctb_name = "Design", mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) }),
+                Rec("mtctb_jobtasktemplate", Guid.NewGuid(), new { mtctb_name = "Build", mtctb_jobtemplate = Ref("mtctb_projecttemplate", second) }));
+            Entity pre = Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) });
+
+            org.Run(new TemplatesonJobCreation(), "Update", Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) }), arrange: c => c.PreEntityImages["Pre"] = pre);
+            Assert.Empty(org.All("mtctb_projecttask"));
+
+            org.Run(new TemplatesonJobCreation(), "Update", Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", second) }), arrange: c => c.PreEntityImages["Pre"] = pre);
+            Assert.Equal("Build", Assert.Single(org.All("mtctb_projecttask")).Value<string>("mtctb_name"));
+        }
+
         static Entity Posting(DateTime date, object hours = null)
         {
             Entity posting = Rec("mtctb_timeposting", Guid.NewGuid(), hours);

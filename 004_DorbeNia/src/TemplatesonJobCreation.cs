@@ -84,10 +84,7 @@ namespace DorbeNia
                                preJobtemplate.Attributes["mtctb_jobtemplate"] != null && target.Contains("mtctb_jobtemplate") &&
                                target.Attributes["mtctb_jobtemplate"] != null)
                             {
-                                // This is a reference comparison of two boxed attribute values, so
-                                // two separate EntityReference instances count as different even
-                                // when their ids match.
-                                if (preJobtemplate.Attributes["mtctb_jobtemplate"] != target.Attributes["mtctb_jobtemplate"])
+                                if (((EntityReference)preJobtemplate.Attributes["mtctb_jobtemplate"]).Id != ((EntityReference)target.Attributes["mtctb_jobtemplate"]).Id)
                                     CreateJobTasksFromTemplate(service, preJobtemplate, templaterecords, tbcontext, tracingService);
                             }
 
