@@ -7,6 +7,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Client;
+using Microsoft.Crm.Sdk.Messages;
 using Xrm;
 
 namespace DorbeNia
@@ -206,10 +207,9 @@ namespace DorbeNia
                             if (isTrue)
                             {
                                 entity["sitemapxml"] = siteMapXml.OuterXml.ToString();
-                                // This saves the sitemap but does not publish it, so users see the
-                                // new menu only after a separate publish.
                                 service.Update(entity);
                                 trace.Trace("sitemap is updated");
+                                service.Execute(new PublishXmlRequest { ParameterXml = "<importexportxml><sitemaps><sitemap>{" + entity.Id + "}</sitemap></sitemaps></importexportxml>" });
                                 trace.Trace("sitemap is published");
                             }
                             trace.Trace("Before update of views");
