@@ -126,7 +126,7 @@ namespace PluginTests
         }
 
         [Fact]
-        public void A_time_posting_is_refused_for_a_future_date_or_a_job_task_without_the_resource_privilege()
+        public void A_time_posting_is_refused_for_a_future_date_or_a_job_task_without_the_resource_privilege_dated_or_not()
         {
             var future = Assert.Throws<InvalidPluginExecutionException>(() => Seed(Licence("lantebex"), Rec("mtctb_resource", Resource, new { mtctb_cantimepostforjobtask = true }))
                 .Run(new ValidateTimepostForFutureDates(), "Create", Posting(DateTime.Now.AddDays(40)), stage: 20));
@@ -135,10 +135,16 @@ namespace PluginTests
             var jobTask = Assert.Throws<InvalidPluginExecutionException>(() => Seed(Licence("lantebex"), Rec("mtctb_resource", Resource, new { mtctb_cantimepostforfuturedates = true }))
                 .Run(new ValidateTimepostForFutureDates(), "Create", Posting(DateTime.Now.AddDays(40)), stage: 20));
             Assert.Equal("Do not have privilages to TimePost for JobTask", jobTask.Message);
+
+            Entity undated = Posting(DateTime.UtcNow);
+            undated.Attributes.Remove("mtctb_timepostdate");
+            var withoutDate = Assert.Throws<InvalidPluginExecutionException>(() => Seed(Licence("lantebex"), Rec("mtctb_resource", Resource))
+                .Run(new ValidateTimepostForFutureDates(), "Create", undated, stage: 20));
+            Assert.Equal("Do not have privilages to TimePost for JobTask", withoutDate.Message);
         }
 
         [Fact]
-        public void An_updated_non_billable_time_keeps_the_actual_billable_time_and_sets_billable_to_their_sum()
+        public void An_updated_time_keeps_the_other_part_from_the_pre_image_and_sets_billable_to_their_sum()
         {
             Entity posting = Posting(DateTime.UtcNow.AddDays(-1), new { mtctb_billablehours = 120, mtctb_nonbillablehours = 30, mtctb_actualbillablehours = 90 });
             var org = Seed(Licence("lantebex"), posting).Run(new ValidateTimepostForFutureDates(), "Update",
@@ -147,6 +153,11 @@ namespace PluginTests
             Entity updated = org.Get("mtctb_timeposting", posting.Id);
             Assert.Equal(90, updated.Value<int>("mtctb_actualbillablehours"));
             Assert.Equal(150, updated.Value<int>("mtctb_billablehours"));
+
+            Entity withoutNonBillable = Posting(DateTime.UtcNow.AddDays(-1), new { mtctb_billablehours = 60, mtctb_actualbillablehours = 60 });
+            org = Seed(Licence("lantebex"), withoutNonBillable).Run(new ValidateTimepostForFutureDates(), "Update",
+                Rec("mtctb_timeposting", withoutNonBillable.Id, new { mtctb_actualbillablehours = 90 }), stage: 20, arrange: c => c.PreEntityImages["preimage"] = withoutNonBillable);
+            Assert.Equal(90, org.Get("mtctb_timeposting", withoutNonBillable.Id).Value<int>("mtctb_billablehours"));
         }
 
         [Fact]

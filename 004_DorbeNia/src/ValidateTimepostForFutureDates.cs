@@ -53,7 +53,7 @@ namespace DorbeNia
 
                             if (target.Attributes.Contains("mtctb_timepostdate"))
                             {
-                                var currentDate = DateTime.Now;
+                                var currentDate = DateTime.UtcNow;
                                 timePostdate = ((DateTime)(target.Attributes["mtctb_timepostdate"]));
 
                                 if (timePostdate != null)
@@ -96,109 +96,109 @@ namespace DorbeNia
                                         }
                                     }
                                 }
+                            }
 
-                                int typeOfCustomer = GetTypeofCustomer(service);
+                            int typeOfCustomer = GetTypeofCustomer(service);
 
-                                if (target.Attributes.Contains("mtctb_issueid"))
+                            if (target.Attributes.Contains("mtctb_issueid"))
+                            {
+                                caseId = ((EntityReference)target["mtctb_issueid"]).Id;
+                                if (caseId != System.Guid.Empty)
                                 {
-                                    caseId = ((EntityReference)target["mtctb_issueid"]).Id;
-                                    if (caseId != System.Guid.Empty)
+                                    var canTimePost = resource.Contains("mtctb_cantimepostforissue") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforissue") : false;
+                                    if (!canTimePost)
                                     {
-                                        var canTimePost = resource.Contains("mtctb_cantimepostforissue") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforissue") : false;
+                                        throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Issue");
+                                    }
+                                }
+                            }
+                            else if (target.Attributes.Contains("mtctb_projecttaskid"))
+                            {
+                                projectTaskId = ((EntityReference)target["mtctb_projecttaskid"]).Id;
+                                if (projectTaskId != System.Guid.Empty)
+                                {
+                                    var canTimePost = resource.Contains("mtctb_cantimepostforjobtask") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforjobtask") : false;
+                                    if (!canTimePost)
+                                    {
+                                        throw new InvalidPluginExecutionException("Do not have privilages to TimePost for JobTask");
+                                    }
+                                }
+                            }
+                            else if (target.Attributes.Contains("mtctb_projectid"))
+                            {
+                                projectId = ((EntityReference)target["mtctb_projectid"]).Id;
+                                if (projectId != System.Guid.Empty)
+                                {
+                                    var canTimePost = resource.Contains("mtctb_cantimepostforjob") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforjob") : false;
+                                    if (!canTimePost)
+                                    {
+                                        throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Job");
+                                    }
+                                }
+                            }
+                            else if (target.Attributes.Contains("mtctb_caseid"))
+                            {
+                                caseId = ((EntityReference)target["mtctb_caseid"]).Id;
+                                if (caseId != System.Guid.Empty)
+                                {
+                                    var canTimePost = resource.Contains("mtctb_cantimepostforcase") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforcase") : false;
+                                    if (!canTimePost)
+                                    {
+                                        throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Case");
+                                    }
+                                }
+                            }
+                            else if (typeOfCustomer == 3)
+                            {
+                                if (target.Attributes.Contains("mtctb_accounttnb"))
+                                {
+                                    accountId = ((EntityReference)target["mtctb_accounttnb"]).Id;
+                                    if (accountId != System.Guid.Empty)
+                                    {
+                                        var canTimePost = resource.Contains("mtctb_cantimepostforaccount") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforaccount") : false;
                                         if (!canTimePost)
                                         {
-                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Issue");
+                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Account");
                                         }
                                     }
                                 }
-                                else if (target.Attributes.Contains("mtctb_projecttaskid"))
+                                else if (target.Attributes.Contains("mtctb_contacttnb"))
                                 {
-                                    projectTaskId = ((EntityReference)target["mtctb_projecttaskid"]).Id;
-                                    if (projectTaskId != System.Guid.Empty)
+                                    contactId = ((EntityReference)target["mtctb_contacttnb"]).Id;
+                                    if (contactId != System.Guid.Empty)
                                     {
-                                        var canTimePost = resource.Contains("mtctb_cantimepostforjobtask") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforjobtask") : false;
+                                        var canTimePost = resource.Contains("mtctb_cantimepostforcontact") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforcontact") : false;
                                         if (!canTimePost)
                                         {
-                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for JobTask");
+                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Contact");
                                         }
                                     }
                                 }
-                                else if (target.Attributes.Contains("mtctb_projectid"))
-                                {
-                                    projectId = ((EntityReference)target["mtctb_projectid"]).Id;
-                                    if (projectId != System.Guid.Empty)
-                                    {
-                                        var canTimePost = resource.Contains("mtctb_cantimepostforjob") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforjob") : false;
-                                        if (!canTimePost)
-                                        {
-                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Job");
-                                        }
-                                    }
-                                }
-                                else if (target.Attributes.Contains("mtctb_caseid"))
-                                {
-                                    caseId = ((EntityReference)target["mtctb_caseid"]).Id;
-                                    if (caseId != System.Guid.Empty)
-                                    {
-                                        var canTimePost = resource.Contains("mtctb_cantimepostforcase") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforcase") : false;
-                                        if (!canTimePost)
-                                        {
-                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Case");
-                                        }
-                                    }
-                                }
-                                else if (typeOfCustomer == 3)
-                                {
-                                    if (target.Attributes.Contains("mtctb_accounttnb"))
-                                    {
-                                        accountId = ((EntityReference)target["mtctb_accounttnb"]).Id;
-                                        if (accountId != System.Guid.Empty)
-                                        {
-                                            var canTimePost = resource.Contains("mtctb_cantimepostforaccount") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforaccount") : false;
-                                            if (!canTimePost)
-                                            {
-                                                throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Account");
-                                            }
-                                        }
-                                    }
-                                    else if (target.Attributes.Contains("mtctb_contacttnb"))
-                                    {
-                                        contactId = ((EntityReference)target["mtctb_contacttnb"]).Id;
-                                        if (contactId != System.Guid.Empty)
-                                        {
-                                            var canTimePost = resource.Contains("mtctb_cantimepostforcontact") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforcontact") : false;
-                                            if (!canTimePost)
-                                            {
-                                                throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Contact");
-                                            }
-                                        }
-                                    }
 
-                                }
-                                else
+                            }
+                            else
+                            {
+                                if (target.Attributes.Contains("mtctb_accountid"))
                                 {
-                                    if (target.Attributes.Contains("mtctb_accountid"))
+                                    accountId = ((EntityReference)target["mtctb_accountid"]).Id;
+                                    if (accountId != System.Guid.Empty)
                                     {
-                                        accountId = ((EntityReference)target["mtctb_accountid"]).Id;
-                                        if (accountId != System.Guid.Empty)
+                                        var canTimePost = resource.Contains("mtctb_cantimepostforaccount") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforaccount") : false;
+                                        if (!canTimePost)
                                         {
-                                            var canTimePost = resource.Contains("mtctb_cantimepostforaccount") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforaccount") : false;
-                                            if (!canTimePost)
-                                            {
-                                                throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Account");
-                                            }
+                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Account");
                                         }
                                     }
-                                    else if (target.Attributes.Contains("mtctb_contactid"))
+                                }
+                                else if (target.Attributes.Contains("mtctb_contactid"))
+                                {
+                                    contactId = ((EntityReference)target["mtctb_contactid"]).Id;
+                                    if (contactId != System.Guid.Empty)
                                     {
-                                        contactId = ((EntityReference)target["mtctb_contactid"]).Id;
-                                        if (contactId != System.Guid.Empty)
+                                        var canTimePost = resource.Contains("mtctb_cantimepostforcontact") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforcontact") : false;
+                                        if (!canTimePost)
                                         {
-                                            var canTimePost = resource.Contains("mtctb_cantimepostforcontact") ? resource.GetAttributeValue<bool>("mtctb_cantimepostforcontact") : false;
-                                            if (!canTimePost)
-                                            {
-                                                throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Contact");
-                                            }
+                                            throw new InvalidPluginExecutionException("Do not have privilages to TimePost for Contact");
                                         }
                                     }
                                 }
@@ -280,11 +280,11 @@ namespace DorbeNia
                             if (isActualBillableChanged && (isNonBillableChanged == false))
                             {
                                 actualBillable = Convert.ToInt32((((target1.Attributes["mtctb_actualbillablehours"]))).ToString());
-                                actualNonBillable = Convert.ToInt32((((preImageValues.Attributes["mtctb_nonbillablehours"]))).ToString());
+                                actualNonBillable = preNonBillable;
                             }
                             if ((isActualBillableChanged == false) && isNonBillableChanged)
                             {
-                                actualBillable = Convert.ToInt32((((preImageValues.Attributes["mtctb_actualbillablehours"]))).ToString());
+                                actualBillable = preActBillable;
                                 actualNonBillable = Convert.ToInt32((((target1.Attributes["mtctb_nonbillablehours"]))).ToString());
                             }
                             if (isBillableChanged == true && isActualBillableChanged == false && isNonBillableChanged == false)
