@@ -48,7 +48,8 @@ namespace PluginTests
         [Theory]
         [InlineData(1, 3, "mtctb_account", "mtctb_accountid", "mtctb_accounttnb", false)]
         [InlineData(3, 1, "account", "mtctb_accounttnb", "mtctb_accountid", true)]
-        public void A_changed_customer_type_rewrites_the_sitemap_and_renames_the_customer_columns_of_views(int before, int after, string accounts, string oldColumn, string newColumn, bool caseLink)
+        [InlineData(null, 3, "mtctb_account", "mtctb_accountid", "mtctb_accounttnb", false)]
+        public void A_changed_customer_type_rewrites_the_sitemap_and_renames_the_customer_columns_of_views(int? before, int after, string accounts, string oldColumn, string newColumn, bool caseLink)
         {
             var org = Seed(Licence("lantebex"),
                 Rec("mtctb_timeandbillingsettings", Settings, new { mtctb_customertype = new OptionSetValue(after) }),
@@ -56,7 +57,7 @@ namespace PluginTests
                 Rec("savedquery", Guid.NewGuid(), new { returnedtypecode = "mtctb_timeposting", fetchxml = $"<attribute name='{oldColumn}' />", layoutxml = $"<cell name='{oldColumn}' />" }));
 
             org.Run(new SiteMapUpdate(), "Update", Rec("mtctb_timeandbillingsettings", Settings),
-                arrange: c => c.PreEntityImages["PreImage"] = Rec("mtctb_timeandbillingsettings", Settings, new { mtctb_customertype = new OptionSetValue(before) }));
+                arrange: c => c.PreEntityImages["PreImage"] = Rec("mtctb_timeandbillingsettings", Settings, before == null ? null : new { mtctb_customertype = new OptionSetValue(before.Value) }));
 
             string sitemap = org.All("sitemap").Single().Value<string>("sitemapxml");
             Assert.Contains($"Id=\"nav_accts\" Entity=\"{accounts}\"", sitemap);

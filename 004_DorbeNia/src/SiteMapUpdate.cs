@@ -32,8 +32,8 @@ namespace DorbeNia
             // Re-reads the full record so the customer type is present even when the update
             // message did not carry it in its target.
             Entity timesheettemplate = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(true));
-            // The image must be registered under the exact name "PreImage"; without it no update
-            // ever passes the change check below.
+            // The image must be registered under the exact name "PreImage"; without it every update
+            // passes the change check below, as if the value had been empty before.
             Entity preImage = context.PreEntityImages.Contains("PreImage") ? context.PreEntityImages["PreImage"] : null;
             // Message names are compared in lower case, so "Update" and "update" match alike.
             if (context.MessageName.ToLower() == "update" || context.MessageName.ToLower() == "create")
@@ -54,10 +54,9 @@ namespace DorbeNia
                         XmlNode innerNode = null;
                         bool isGroup =false;
                         int currentValue = ((OptionSetValue)timesheettemplate["mtctb_customertype"]).Value;
-                        // Create always proceeds, while update proceeds only when a prior value
-                        // existed and differs from the new one. An update that first sets the
-                        // value from empty is skipped.
-                        if ((existingValue.HasValue && existingValue != currentValue && context.MessageName.ToLower() =="update") || context.MessageName.ToLower() == "create")
+                        // Create always proceeds, while update proceeds when the new value differs
+                        // from the prior one, including an update that first sets it from empty.
+                        if ((existingValue != currentValue && context.MessageName.ToLower() =="update") || context.MessageName.ToLower() == "create")
                         {
                             QueryExpression queryEx = new QueryExpression();
                             queryEx.EntityName = "sitemap";
