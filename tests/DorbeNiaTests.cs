@@ -72,6 +72,7 @@ namespace PluginTests
         {
             Guid template = Guid.NewGuid(), parent = Guid.NewGuid(), child = Guid.NewGuid();
             var org = Seed(Licence("lantebex"), Rec("mtctb_projecttemplate", template),
+                Rec("mtctb_jobtasktemplate", Guid.NewGuid(), new { mtctb_name = "Wireframes", mtctb_jobtemplate = Ref("mtctb_projecttemplate", template), mtctb_parentjobtasktemplate = Ref("mtctb_jobtasktemplate", child) }),
                 Rec("mtctb_jobtasktemplate", child, new { mtctb_name = "Design", mtctb_jobtemplate = Ref("mtctb_projecttemplate", template), mtctb_parentjobtasktemplate = Ref("mtctb_jobtasktemplate", parent), mtctb_estimatedhours = 12m }),
                 Rec("mtctb_jobtasktemplate", parent, new { mtctb_name = "Phase 1", mtctb_jobtemplate = Ref("mtctb_projecttemplate", template), mtctb_offset = 2, mtctb_duration = 3 }),
                 Rec("mtctb_jobtasktemplatedependency", Guid.NewGuid(), new { mtctb_type = new OptionSetValue(2), mtctb_lag = 1, mtctb_from = Ref("mtctb_jobtasktemplate", parent), mtctb_to = Ref("mtctb_jobtasktemplate", child) }));
@@ -81,6 +82,7 @@ namespace PluginTests
             var tasks = org.All("mtctb_projecttask").ToDictionary(t => t.Value<string>("mtctb_name"));
             Assert.All(tasks.Values, t => Assert.Equal(Job, t.Value<Guid>("mtctb_projectid")));
             Assert.Equal(tasks["Phase 1"].Id, tasks["Design"].Value<Guid>("mtctb_parentjobtask"));
+            Assert.Equal(tasks["Design"].Id, tasks["Wireframes"].Value<Guid>("mtctb_parentjobtask"));
             Assert.Equal(12m, tasks["Design"].Value<decimal>("mtctb_estimatedhours"));
             Assert.Equal(DateTime.UtcNow.Date.AddDays(2), tasks["Phase 1"].Value<DateTime>("mtctb_startdate").Date);
             Assert.Equal(3, (tasks["Phase 1"].Value<DateTime>("mtctb_enddate") - tasks["Phase 1"].Value<DateTime>("mtctb_startdate")).TotalDays, 3);
@@ -91,11 +93,11 @@ namespace PluginTests
         }
 
         [Fact]
-        public void An_update_copies_template_tasks_only_when_the_job_gets_another_template()
+        public void An_update_copies_template_tasks_only_when_the_job_gets_another_template_that_has_tasks()
         {
-            Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+            Guid first = Guid.NewGuid(), second = Guid.NewGuid(), empty = Guid.NewGuid();
             var org = Seed(Licence("lantebex"), Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) }),
-                Rec("mtctb_projecttemplate", first), Rec("mtctb_projecttemplate", second),
+                Rec("mtctb_projecttemplate", first), Rec("mtctb_projecttemplate", second), Rec("mtctb_projecttemplate", empty),
                 Rec("mtctb_jobtasktemplate", Guid.NewGuid(), new { mtctb_name = "Design", mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) }),
                 Rec("mtctb_jobtasktemplate", Guid.NewGuid(), new { mtctb_name = "Build", mtctb_jobtemplate = Ref("mtctb_projecttemplate", second) }));
             Entity pre = Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", first) });
@@ -105,6 +107,9 @@ namespace PluginTests
 
             org.Run(new TemplatesonJobCreation(), "Update", Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", second) }), arrange: c => c.PreEntityImages["Pre"] = pre);
             Assert.Equal("Build", Assert.Single(org.All("mtctb_projecttask")).Value<string>("mtctb_name"));
+
+            org.Run(new TemplatesonJobCreation(), "Update", Rec("mtctb_project", Job, new { mtctb_jobtemplate = Ref("mtctb_projecttemplate", empty) }), arrange: c => c.PreEntityImages["Pre"] = pre);
+            Assert.Single(org.All("mtctb_projecttask"));
         }
 
         static Entity Posting(DateTime date, object hours = null)

@@ -84,7 +84,7 @@ namespace DorbeNia
                                preJobtemplate.Attributes["mtctb_jobtemplate"] != null && target.Contains("mtctb_jobtemplate") &&
                                target.Attributes["mtctb_jobtemplate"] != null)
                             {
-                                if (((EntityReference)preJobtemplate.Attributes["mtctb_jobtemplate"]).Id != ((EntityReference)target.Attributes["mtctb_jobtemplate"]).Id)
+                                if (((EntityReference)preJobtemplate.Attributes["mtctb_jobtemplate"]).Id != ((EntityReference)target.Attributes["mtctb_jobtemplate"]).Id && templaterecords.Count > 0)
                                     CreateJobTasksFromTemplate(service, preJobtemplate, templaterecords, tbcontext, tracingService);
                             }
 
@@ -111,12 +111,20 @@ namespace DorbeNia
         {
 
             traceservice.Trace("From Create");
-            // Root task templates go first, then child templates, so many parents are created
-            // before their children look them up.
+            // Root task templates go first, then each child template once its parent is listed,
+            // so every parent is created before its children look it up. Children whose parent
+            // is not among the templates come last.
             var tasklisttemp = tasklist.Where(a => a.mtctb_ParentJobTaskTemplate == null).ToList();
 
             var tasklisttemp1 = tasklist.Where(a => a.mtctb_ParentJobTaskTemplate != null).ToList();
-            tasklisttemp.AddRange(tasklisttemp1);
+            while (tasklisttemp1.Count > 0)
+            {
+                var parentlisted = tasklisttemp1.Where(a => tasklisttemp.Any(p => p.Id == a.mtctb_ParentJobTaskTemplate.Id)).ToList();
+                if (parentlisted.Count == 0)
+                    parentlisted = tasklisttemp1;
+                tasklisttemp.AddRange(parentlisted);
+                tasklisttemp1 = tasklisttemp1.Except(parentlisted).ToList();
+            }
             // Entries use the form "templateId|newTaskId". Later lookups split on '|' to map a
             // template id to the job task created from it.
             var tasklistoldnew = new List<string>();
@@ -173,9 +181,8 @@ namespace DorbeNia
                     jobtasktoResult.mtctb_estimatedhours = tasklistrecord.mtctb_EstimatedHours;
                 if (tasklistrecord.mtctb_ParentJobTaskTemplate != null)
                 {
-                    // A parent not yet in the map is not found, and the task is saved without a
-                    // parent link. This happens when a child comes before its parent among the
-                    // non-root templates.
+                    // A parent not in the map is not among the templates, and the task is saved
+                    // without a parent link.
                     for (int i = 0; i < tasklistoldnew.Count; i++)
                     {
                         if (tasklistrecord.mtctb_ParentJobTaskTemplate.Id.ToString() == tasklistoldnew[i].Split('|')[0].ToString())
