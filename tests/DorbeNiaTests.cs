@@ -36,6 +36,25 @@ namespace PluginTests
         }
 
         [Fact]
+        public void Estimates_created_at_once_through_one_plug_in_instance_each_get_their_own_baseline_dependencies()
+        {
+            var plugin = new CreateBaselines();
+            int wrong = 0;
+            System.Threading.Tasks.Parallel.For(0, 40, i =>
+            {
+                Guid job = Guid.NewGuid();
+                Guid[] tasks = Enumerable.Range(0, 6).Select(_ => Guid.NewGuid()).ToArray();
+                var org = Seed(tasks.Select(t => Rec("mtctb_projecttask", t, new { mtctb_projectid = Ref("mtctb_project", job) }))
+                    .Concat(tasks.Skip(1).Select((t, k) => Rec("mtctb_jobtaskdependencie", Guid.NewGuid(), new { mtctb_from = Ref("mtctb_projecttask", tasks[k]), mtctb_to = Ref("mtctb_projecttask", t) })))
+                    .Append(Licence("lantebex")).ToArray());
+                org.Run(plugin, "Create", Rec("mtctb_estimate", Guid.NewGuid(), new { mtctb_projectid = Ref("mtctb_project", job) }));
+                if (org.All("mtctb_baselinedependencie").Count != 5)
+                    System.Threading.Interlocked.Increment(ref wrong);
+            });
+            Assert.Equal(0, wrong);
+        }
+
+        [Fact]
         public void The_first_settings_record_is_created_and_a_second_one_is_refused()
         {
             var org = Seed(Licence("lantebex")).Run(new RENVINIASettingsPlugin(), "Create", Rec("mtctb_timeandbillingsettings", Settings), stage: 20);

@@ -39,9 +39,11 @@ namespace DorbeNia
 
         /// <summary>
         /// This pairs each source task with the baseline item created from it. It is filled by
-        /// CreateBaseLines and read by CreateBaseLineDependencies.
+        /// CreateBaseLines and read by CreateBaseLineDependencies. The platform runs one cached
+        /// instance on several threads at once, so each thread keeps its own list.
         /// </summary>
-        List<Baselines> lst = null;
+        [ThreadStatic]
+        static List<Baselines> lst = null;
 
 
 
