@@ -66,7 +66,7 @@ namespace PluginTests
             Assert.Equal(new[] { "March.pdf:2" }, NotePages(org));
             Assert.Equal(org.All("annotation").Single().Id.ToString(), org.Get("gr_apcheckselectbatch", Batch).Value<string>("gr_attachmentid"));
             var cheque = new PdfReader(Convert.FromBase64String(org.All("annotation").Single().Value<string>("documentbody")));
-            Assert.Contains("(Seven Thousand and Ninety Seven point *", Encoding.Latin1.GetString(cheque.GetPageContent(1)));
+            Assert.Contains("(Seven Thousand and Ninety Seven point Twenty Cents *", Encoding.Latin1.GetString(cheque.GetPageContent(1)));
         }
     }
 }

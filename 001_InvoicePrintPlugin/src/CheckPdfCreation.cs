@@ -541,9 +541,9 @@ namespace InvoicePrint.Plugin
         }
 
         /// <summary>
-        /// Spells out the whole part of an amount string. Only a "." separator is recognised;
-        /// without one the whole string is treated as the integer part. Any exception returns an
-        /// empty string.
+        /// Spells out the whole part and the cents of an amount string. Only a "." separator is
+        /// recognised; without one the whole string is treated as the integer part. Any exception
+        /// returns an empty string.
         /// </summary>
         private static string changeToWords(string numb)
         {
@@ -561,12 +561,12 @@ namespace InvoicePrint.Plugin
                 {
                     wholeNo = numb.Substring(0, decimalPlace);
                     points = numb.Substring(decimalPlace + 1);
-                    // A nonzero fraction adds only the word "point"; the fraction digits are not
-                    // written. Example: "1234.50" gives "One Thousand Two Hundred Thirty Four
-                    // point ", followed by spaces.
+                    // A nonzero fraction adds "point" and the cents in words. Example: "1234.50"
+                    // gives "One Thousand Two Hundred Thirty Four point Fifty Cents ".
                     if (Convert.ToInt32(points) > 0)
                     {
                         pointStr = "point";
+                        endStr = " " + translateWholeNumber(points) + " Cents";
                     }
                 }
                 val = String.Format("{0} {1}{2} {3}", translateWholeNumber(wholeNo).Trim(), pointStr, endStr, andStr);
