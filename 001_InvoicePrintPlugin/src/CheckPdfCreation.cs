@@ -81,6 +81,10 @@ namespace InvoicePrint.Plugin
 
             queryChkHeader.LinkEntities.Add(vendLink);
             EntityCollection chkHeaderCol = Service.RetrieveMultiple(queryChkHeader);
+            // iText throws when a document with no content is closed, so a batch without a
+            // printable cheque ends here and gets no note.
+            if (chkHeaderCol.Entities.Count == 0)
+                return;
             foreach (Entity selectHeaderEnt in chkHeaderCol.Entities)
             {
                 // Adds the cheque face to the main document only; overflow pages in the extra
