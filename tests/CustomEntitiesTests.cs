@@ -20,7 +20,7 @@ namespace PluginTests
         }
 
         [Fact]
-        public void A_new_invoice_line_copies_its_billing_line_item_and_marks_it_billed()
+        public void A_new_invoice_line_copies_its_billing_line_item_with_or_without_hours_and_marks_it_billed()
         {
             var org = Seed(Licence("lantebex"), Rec("mtctb_project", Job), Rec("incident", Case, new { statecode = new OptionSetValue(1) }),
                 Rec("mtctb_billinglineitems", BillingLine, new
@@ -45,6 +45,10 @@ namespace PluginTests
             Assert.Equal(2, org.Get("mtctb_billinglineitems", BillingLine).Value<int>("statuscode"));
             Assert.Equal(Modified, org.Get("mtctb_project", Job).Value<DateTime>("mtctb_lastbilled"));
             Assert.False(org.Get("incident", Case).Contains("mtctb_lastbilled"));
+
+            org = Seed(Licence("lantebex"), Rec("mtctb_billinglineitems", BillingLine, new { mtctb_fixedcost = new Money(500), statecode = new OptionSetValue(0), statuscode = new OptionSetValue(1) }));
+            org.Run(new CreateInvoiceProdcut(), "Create", InvoiceLine("mtctb_billinglineitem", BillingLine, "mtctb_billinglineitems"));
+            Assert.Equal(500m, org.Get("mtctb_invoicedetail", Line).Value<decimal>("mtctb_extendedamount"));
         }
 
         [Fact]

@@ -66,7 +66,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 Entity billingLineItem = service.Retrieve("mtctb_billinglineitems", ((EntityReference)invProduct.Attributes["mtctb_billinglineitem"]).Id, new ColumnSet(true));
                                 state = 1;
                                 status = 2;
-                                decimal totalhours = 0;
+                                decimal totalhours = 1;
                                 decimal perhourcost = 0;
                                 // Name, price and hours are copied only when present and not null,
                                 // so missing source fields leave the line's own values in place.
@@ -90,8 +90,8 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                     perhourcost = Convert.ToDecimal(((Money)billingLineItem.Attributes["mtctb_fixedcost"]).Value);
                                     tracingService.Trace("Price per unit " + perhourcost);
                                 }
-                                // Without total hours the quantity becomes 1, but the hours used
-                                // for the amount stay 0.
+                                // Without total hours the quantity becomes 1, and so do the hours
+                                // used for the amount.
                                 if (billingLineItem.Contains("mtctb_totalhours") && billingLineItem.Attributes["mtctb_totalhours"] != null)
                                 {
                                     invProduct.Attributes["mtctb_quantity"] = billingLineItem.Attributes["mtctb_totalhours"];
