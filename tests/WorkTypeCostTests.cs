@@ -96,6 +96,25 @@ namespace PluginTests
         }
 
         [Fact]
+        public void An_approved_unnamed_posting_on_an_account_without_billing_type_gets_a_billing_line_item_of_the_account()
+        {
+            Guid posting = Guid.NewGuid(), account = Guid.NewGuid();
+            var org = Seed(Licence("mtc"), Rec("account", account), Rec("mtctb_timeposting", posting, new
+            {
+                mtctb_accountid = Ref("account", account),
+                mtctb_actualbillablehours = 45,
+                statecode = new OptionSetValue(0),
+                statuscode = new OptionSetValue(1),
+            }));
+
+            org.Run(new TimePosting(), "SetState", Rec("mtctb_timeposting", posting), state: 1, status: 2);
+
+            Entity line = Assert.Single(org.All("mtctb_billinglineitems"));
+            Assert.Equal(0.75m, line.Value<decimal>("mtctb_totalhours"));
+            Assert.Equal(account, line.Value<Guid>("mtc_account"));
+        }
+
+        [Fact]
         public void A_job_billed_by_work_type_gets_the_rows_of_its_account_and_contact()
         {
             Guid account = Guid.NewGuid(), contact = Guid.NewGuid();

@@ -17,8 +17,11 @@ namespace RENVINIAWorkTypeCost
         RetrieveMultipleRequest req;
         RetrieveMultipleResponse res;
         QueryExpression queryExpression;
-        int intStatuscode;
-        int intStatecode;
+        // Kept per thread, as the platform runs one cached instance on several threads at once.
+        [ThreadStatic]
+        static int intStatuscode;
+        [ThreadStatic]
+        static int intStatecode;
 
         public void Execute(IServiceProvider serviceProvider)
         {
@@ -168,9 +171,8 @@ namespace RENVINIAWorkTypeCost
                         }
                         if (ent.Contains("statuscode") && ent.Attributes["statuscode"] != null && ent.Contains("statecode") && ent.Attributes["statecode"] != null)
                         {
-                            // These are stored in fields, so the values persist between executions
-                            // when the platform reuses the plug-in instance; each run overwrites
-                            // them before they are read.
+                            // These are stored in per-thread fields, so a run on another thread of
+                            // the reused plug-in instance cannot change them before they are read.
                             intStatuscode = ((OptionSetValue)(ent["statuscode"])).Value;
                             intStatecode = ((OptionSetValue)(ent["statecode"])).Value;
                             tracer.Trace("bbbbb" + intStatuscode + "---" + intStatecode);
@@ -209,12 +211,12 @@ namespace RENVINIAWorkTypeCost
                                     if (retrievedEntity != null && !((Microsoft.Xrm.Sdk.DataCollection<string, object>)retrievedEntity.Attributes).Contains("mtctb_billingtype"))
                                     {
                                        {
-                                            // Unlike the project branch, statuscode, statecode and
-                                            // mtctb_name are read without a presence check, so any
-                                            // of them missing throws here.
+                                            // Unlike the project branch, statuscode and statecode are
+                                            // read without a presence check; a missing mtctb_name
+                                            // is traced as empty.
                                             intStatuscode = ((OptionSetValue)(ent["statuscode"])).Value;
                                             intStatecode = ((OptionSetValue)(ent["statecode"])).Value;
-                                            tracer.Trace("Name: " + ent.Attributes["mtctb_name"].ToString());
+                                            tracer.Trace("Name: " + ent.GetAttributeValue<string>("mtctb_name"));
 
                                             if (intStatecode == 1 && intStatuscode == 2)
                                                 CreateBillingLineItem(service, ent, dblHours, tracer, context, intPriceListType);
