@@ -28,9 +28,9 @@ namespace RENVINIAWorkTypeCost
             // Target is null if the message carries no entity; the next line then throws a
             // NullReferenceException.
             var target = context.InputParameters.Contains("Target") ? context.InputParameters["Target"] as Entity : null;
-            // Tasks tied to a project are skipped entirely; only tasks outside a project get
-            // copied rows.
-            if (!target.Attributes.Contains("mtctb_projectid"))
+            // Tasks tied to a project are skipped entirely; only tasks outside a project, with
+            // the project lookup absent or empty, get copied rows.
+            if (!target.Attributes.Contains("mtctb_projectid") || target["mtctb_projectid"] == null)
             {
                 if (target.Attributes.Contains("mtctb_billingtype") && target["mtctb_billingtype"] != null)
                 {
