@@ -35,7 +35,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
             IOrganizationServiceFactory serviceFactory =
                 (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
-            ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService)); ;
+            ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
             // Every step below runs only when the licence check passes; otherwise the operation is
             // rejected with an exception.
             if (checkLicensing(service))

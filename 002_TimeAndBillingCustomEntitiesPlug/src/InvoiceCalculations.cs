@@ -42,8 +42,8 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 // Line amounts must be written before the invoice totals are
                                 // summed, because DoInvoiceCalculations reads the extended amounts
                                 // this call stores.
-                                CalculateAllProductsAmmounts((entInvoiceProduct["mtctb_invoiceid"] as EntityReference).Id, entInvoice["mtctb_pricelevelid"] as EntityReference, service, traceing, context as IPluginExecutionContext);
-                                DoInvoiceCalculations(entInvoice.Id, service, traceing, context as IPluginExecutionContext);
+                                CalculateAllProductsAmmounts((entInvoiceProduct["mtctb_invoiceid"] as EntityReference).Id, entInvoice["mtctb_pricelevelid"] as EntityReference, service, traceing, context);
+                                DoInvoiceCalculations(entInvoice.Id, service, traceing, context);
                             }
                             else
                             {
@@ -56,8 +56,8 @@ namespace TimeAndBillingCustomEntities.PlugIn
                         traceing.Trace("Invoice");
                         if (entInvoiceProduct.Contains("mtctb_pricelevelid") && entInvoiceProduct["mtctb_pricelevelid"] != null)
                         {
-                            CalculateAllProductsAmmounts(entInvoiceProduct.Id, entInvoiceProduct["mtctb_pricelevelid"] as EntityReference, service, traceing, context as IPluginExecutionContext);
-                            DoInvoiceCalculations(entInvoiceProduct.Id, service, traceing, context as IPluginExecutionContext);
+                            CalculateAllProductsAmmounts(entInvoiceProduct.Id, entInvoiceProduct["mtctb_pricelevelid"] as EntityReference, service, traceing, context);
+                            DoInvoiceCalculations(entInvoiceProduct.Id, service, traceing, context);
                         }
                         else
                         {

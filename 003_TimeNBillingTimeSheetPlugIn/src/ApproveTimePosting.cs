@@ -180,7 +180,7 @@ namespace TimeNBillingTimeSheet.PlugIn
                             var entityCollection = service.RetrieveMultiple(fetchExp);
                             if (entityCollection.Entities.Count > 0)
                             {
-                                tracingService.Trace("Timeposting count::" + entityCollection.Entities.Count, new object[0]);
+                                tracingService.Trace("Timeposting count::" + entityCollection.Entities.Count);
 
 
                                 

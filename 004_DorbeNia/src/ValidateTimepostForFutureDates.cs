@@ -243,8 +243,7 @@ namespace DorbeNia
 
                     if (context.PreEntityImages.Contains("preimage"))
                     {
-                        Entity preImageValues = new Entity();
-                        preImageValues = (Entity)context.PreEntityImages["preimage"];
+                        Entity preImageValues = context.PreEntityImages["preimage"];
 
                         preNonBillable = (preImageValues.Attributes.Contains("mtctb_nonbillablehours")) ? Convert.ToInt32(((preImageValues["mtctb_nonbillablehours"])).ToString()) : 0;
                         preActBillable = (preImageValues.Attributes.Contains("mtctb_actualbillablehours")) ? Convert.ToInt32(preImageValues["mtctb_actualbillablehours"]) : 0;
@@ -299,9 +298,9 @@ namespace DorbeNia
                             }
 
                             actualHours = actualBillable + actualNonBillable;
-                            target1["mtctb_actualbillablehours"] = Convert.ToInt32(actualBillable);
-                            target1["mtctb_nonbillablehours"] = Convert.ToInt32(actualNonBillable);
-                            target1["mtctb_billablehours"] = Convert.ToInt32(actualHours);
+                            target1["mtctb_actualbillablehours"] = actualBillable;
+                            target1["mtctb_nonbillablehours"] = actualNonBillable;
+                            target1["mtctb_billablehours"] = actualHours;
                         }
                     }
 

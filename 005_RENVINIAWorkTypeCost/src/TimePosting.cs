@@ -29,7 +29,7 @@ namespace RENVINIAWorkTypeCost
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
 
-            IOrganizationService service = serviceFactory.CreateOrganizationService((Guid)context.UserId);
+            IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
             ITracingService tracer = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
             // Depth above 2 means this run was triggered by another plug-in's update, including
@@ -105,7 +105,7 @@ namespace RENVINIAWorkTypeCost
                     // Hours and line items are processed only when the chosen record carries
                     // mtctb_billingtype; without it, the account or contact branch further down
                     // handles the entry.
-                    if (retrievedEntity != null && ((Microsoft.Xrm.Sdk.DataCollection<string, object>)retrievedEntity.Attributes).Contains("mtctb_billingtype"))
+                    if (retrievedEntity != null && retrievedEntity.Attributes.Contains("mtctb_billingtype"))
                     {
                         tracer.Trace("inproject");
                        
@@ -120,7 +120,7 @@ namespace RENVINIAWorkTypeCost
                                 .Where(t => t.mtctb_projectid.Id == ent.mtctb_projectid.Id).ToList().Sum(a => (a.mtctb_billablehours == null ? 0 : a.mtctb_billablehours.Value));
 
                             int intminJob1 = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
-                                .Where(t => t.mtctb_projectid.Id == ent.mtctb_projectid.Id).ToList().Sum(a => (a.mtctb_nonbillablehours != null ? a.mtctb_nonbillablehours.Value : 0)); ;
+                                .Where(t => t.mtctb_projectid.Id == ent.mtctb_projectid.Id).ToList().Sum(a => (a.mtctb_nonbillablehours != null ? a.mtctb_nonbillablehours.Value : 0));
 
                               // Consumed hours are billable minus non-billable minutes, divided by
                               // 60. For example, 300 billable and 60 non-billable minutes give
@@ -208,7 +208,7 @@ namespace RENVINIAWorkTypeCost
                                     // This runs only when the account or contact has no billing
                                     // type, so line items are still produced for records outside
                                     // the project path.
-                                    if (retrievedEntity != null && !((Microsoft.Xrm.Sdk.DataCollection<string, object>)retrievedEntity.Attributes).Contains("mtctb_billingtype"))
+                                    if (retrievedEntity != null && !retrievedEntity.Attributes.Contains("mtctb_billingtype"))
                                     {
                                        {
                                             // Unlike the project branch, statuscode and statecode are
