@@ -25,12 +25,9 @@ namespace InvoicePrint.Plugin
         public void createinChk(IOrganizationService Service,string checkSelectBatchId, Entity targetEntity, IPluginExecutionContext context, IOrganizationService service, ITracingService traceing)
         {
 
-            IOrganizationService sercive = service;
-            string pluginLog = "gr_apcheckselectbatch";
-            string idPlugin = checkSelectBatchId;
             // Only the first id in the list is used here, so the bank account printed on every
             // stub comes from that one batch.
-            Entity chkBatchEnt = sercive.Retrieve(pluginLog, new Guid(idPlugin.Split(',')[0]), new ColumnSet(new string[] { "gr_bankaccount" }));
+            Entity chkBatchEnt = service.Retrieve("gr_apcheckselectbatch", new Guid(checkSelectBatchId.Split(',')[0]), new ColumnSet(new string[] { "gr_bankaccount" }));
             bool isExtraTable = false;
             MemoryStream fs = new MemoryStream();
             // Letter page. The negative left margin pulls content 30pt toward the left edge, and

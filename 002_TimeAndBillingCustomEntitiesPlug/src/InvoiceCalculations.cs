@@ -142,7 +142,6 @@ namespace TimeAndBillingCustomEntities.PlugIn
         /// </summary>
         public void DoInvoiceCalculations(Guid invoiceid, IOrganizationService service, ITracingService traceing, IPluginExecutionContext context)
         {
-            ColumnSet colSetOpp;
             ConditionExpression condition;
             traceing.Trace("Invoice calculations started");
             QueryExpression queryInvoiceProducts = new QueryExpression("mtctb_invoicedetail");

@@ -129,8 +129,6 @@ namespace TimeNBillingTimeSheet.PlugIn
                                 }
                             }
                         }
-                        decimal NonBillable = 0;
-                        decimal totalHours = 0;
                         //timeposting approve
                         if (state == 0 && status == 1)
                         {

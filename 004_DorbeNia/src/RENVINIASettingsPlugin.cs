@@ -16,7 +16,6 @@ namespace DorbeNia
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService service = factory.CreateOrganizationService(context.UserId);
-            Xrm.XrmContext myCtx = new Xrm.XrmContext(service);
             ITracingService trace = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
           // The single-record rule applies only when the licence check passes.
           if (LiceneCheck.checkLicensing(service, context))

@@ -27,7 +27,6 @@ namespace DorbeNia
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService service = factory.CreateOrganizationService(context.UserId);
-            XrmContext myCtx = new XrmContext(service);
             ITracingService trace = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
             // Re-reads the full record so the customer type is present even when the update
             // message did not carry it in its target.
@@ -52,7 +51,6 @@ namespace DorbeNia
                     {
                         bool isTrue = false;                       
                         XmlNode innerNode = null;
-                        bool isGroup =false;
                         int currentValue = ((OptionSetValue)timesheettemplate["mtctb_customertype"]).Value;
                         // Create always proceeds, while update proceeds when the new value differs
                         // from the prior one, including an update that first sets it from empty.

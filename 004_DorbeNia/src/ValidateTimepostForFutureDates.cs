@@ -317,8 +317,6 @@ namespace DorbeNia
         {
             QueryExpression query = new QueryExpression("usersettings");
             query.ColumnSet = new ColumnSet(true);
-            RetrieveMultipleRequest request = new RetrieveMultipleRequest();
-            request.Query = query;
             EntityCollection returnCollection = service.RetrieveMultiple(query);
 
             if (returnCollection.Entities.Count > 0)

@@ -269,7 +269,6 @@ namespace RENVINIAWorkTypeCost
                         {
                             if (((OptionSetValue)bli[mtctb_billinglineitems.Fields.StatusCode]).Value == (int)mtctb_billinglineitems_StatusCode.Active)
                             {
-                                blihrs = 0;
                                 // Example: line 90, entry 30 gives 60, which is written back below
                                 // as 60 / 60 = 1 hour.
                                 blihrs = BLITimepostHrs - TimepostHrs;
