@@ -38,9 +38,9 @@ namespace TimeNBillingTimeSheet.PlugIn
                     // Status values read below.
                     if (context.InputParameters.Contains("EntityMoniker") && context.InputParameters["EntityMoniker"] is EntityReference)
                     {
-                        // If the timesheet is not found, obj is null and reading its dates below
+                        // If the timesheet is not found, it is null and reading its dates below
                         // throws.
-                        mtctb_timesheet obj = crm.mtctb_timesheetSet.Where(ts => ts.Id == context.PrimaryEntityId).FirstOrDefault();
+                        mtctb_timesheet timesheet = crm.mtctb_timesheetSet.Where(ts => ts.Id == context.PrimaryEntityId).FirstOrDefault();
                         int status = ((OptionSetValue)context.InputParameters["Status"]).Value;
                         int state = ((OptionSetValue)context.InputParameters["State"]).Value;
                         // Customer type 3 selects the mtctb_accounttnb/mtctb_contactid pair; any
@@ -67,8 +67,8 @@ namespace TimeNBillingTimeSheet.PlugIn
                             // they are cut to calendar days, so the fetch compares whole dates.
                             var userSettings = crm.UserSettingsSet.Where(us => us.SystemUserId.Id ==context.UserId).FirstOrDefault();
                                
-                            DateTime sdate = (DateTime)obj["mtctb_startdate"];
-                            DateTime edate = (DateTime)obj["mtctb_enddate"];                          
+                            DateTime sdate = (DateTime)timesheet["mtctb_startdate"];
+                            DateTime edate = (DateTime)timesheet["mtctb_enddate"];                          
                             // The absolute value is added whatever the sign of the bias, so a bias
                             // of -330 or 330 both move 23:00 forward to 04:30 the next day.
                             double minutes = Math.Abs(Convert.ToDouble(userSettings["timezonebias"].ToString()));                          
@@ -102,7 +102,7 @@ namespace TimeNBillingTimeSheet.PlugIn
                       "<condition attribute='mtctb_timepostdate' operator='on-or-after' value='" + startdate + "' />" +
                       "<condition attribute='mtctb_timepostdate' operator='on-or-before' value='" + enddate + "' />" +
                     "</filter>" +
-                    "<condition attribute='mtctb_resourceid' operator='eq' value='" + ((EntityReference)obj["mtctb_resourceid"]).Id + "' />" +
+                    "<condition attribute='mtctb_resourceid' operator='eq' value='" + ((EntityReference)timesheet["mtctb_resourceid"]).Id + "' />" +
                     "</filter>" +
                   "</entity>" +
                "</fetch>";
@@ -134,8 +134,8 @@ namespace TimeNBillingTimeSheet.PlugIn
                         {
                             var userSettings = crm.UserSettingsSet.Where(us => us.SystemUserId.Id == context.UserId).FirstOrDefault();
 
-                            DateTime sdate = (DateTime)obj["mtctb_startdate"];
-                            DateTime edate = (DateTime)obj["mtctb_enddate"];
+                            DateTime sdate = (DateTime)timesheet["mtctb_startdate"];
+                            DateTime edate = (DateTime)timesheet["mtctb_enddate"];
                             // Same date shift as the approve branch, so both branches select the
                             // same postings for a given timesheet.
                             double minutes = Math.Abs(Convert.ToDouble(userSettings["timezonebias"].ToString()));
@@ -169,7 +169,7 @@ namespace TimeNBillingTimeSheet.PlugIn
                     "<condition attribute='mtctb_timepostdate' operator='on-or-after' value='" + startdate + "' />" +
                     "<condition attribute='mtctb_timepostdate' operator='on-or-before' value='" + enddate +"' />" +
                     "</filter>" +
-                    "<condition attribute='mtctb_resourceid' operator='eq' value='" + ((EntityReference)obj["mtctb_resourceid"]).Id + "' />" +
+                    "<condition attribute='mtctb_resourceid' operator='eq' value='" + ((EntityReference)timesheet["mtctb_resourceid"]).Id + "' />" +
                     "</filter>" +
                   "</entity>" +
                "</fetch>";
@@ -209,16 +209,16 @@ namespace TimeNBillingTimeSheet.PlugIn
         public int GetTypeofCustomer(IOrganizationService service)
         {
            
-            QueryExpression taskQuery = new QueryExpression("mtctb_timeandbillingsettings");
-            taskQuery.ColumnSet = new ColumnSet(true);
-            EntityCollection tasks = service.RetrieveMultiple(taskQuery);
-            if (tasks.Entities.Count > 0)
+            QueryExpression settingsQuery = new QueryExpression("mtctb_timeandbillingsettings");
+            settingsQuery.ColumnSet = new ColumnSet(true);
+            EntityCollection settings = service.RetrieveMultiple(settingsQuery);
+            if (settings.Entities.Count > 0)
             {
 
                 // Contains is false for an unset field, so null is never cast here.
-                if (tasks.Entities[0].Contains("mtctb_customertype"))
+                if (settings.Entities[0].Contains("mtctb_customertype"))
                 {
-                    return (tasks.Entities[0]["mtctb_customertype"] as OptionSetValue).Value;
+                    return (settings.Entities[0]["mtctb_customertype"] as OptionSetValue).Value;
                 }
             }
             return 0;

@@ -24,21 +24,21 @@ namespace TimeNBillingTimeSheet.PlugIn
                 // those nested runs from acting again.
                 if (context.Depth > 1)
                     return;
-                mtctb_timesheet obj = crm.mtctb_timesheetSet.Where(ts => ts.Id == context.PrimaryEntityId).FirstOrDefault();
+                mtctb_timesheet timesheet = crm.mtctb_timesheetSet.Where(ts => ts.Id == context.PrimaryEntityId).FirstOrDefault();
                 // The same days as ApproveTimePosting selects: the dates are shifted by the user's
                 // time zone bias, cut to calendar days, and both end days are inclusive.
                 var userSettings = crm.UserSettingsSet.Where(us => us.SystemUserId.Id == context.UserId).FirstOrDefault();
                 double minutes = Math.Abs(Convert.ToDouble(userSettings["timezonebias"].ToString()));
-                DateTime sdate = ((DateTime)obj["mtctb_startdate"]).AddMinutes(minutes);
-                DateTime edate = ((DateTime)obj["mtctb_enddate"]).AddMinutes(minutes);
+                DateTime sdate = ((DateTime)timesheet["mtctb_startdate"]).AddMinutes(minutes);
+                DateTime edate = ((DateTime)timesheet["mtctb_enddate"]).AddMinutes(minutes);
                 QueryExpression query = new QueryExpression(mtctb_timeposting.EntityLogicalName);
                 query.Criteria.AddCondition("mtctb_timepostdate", ConditionOperator.OnOrAfter, sdate.ToString("yyyy-MM-dd"));
                 query.Criteria.AddCondition("mtctb_timepostdate", ConditionOperator.OnOrBefore, edate.ToString("yyyy-MM-dd"));
-                query.Criteria.AddCondition("mtctb_resourceid", ConditionOperator.Equal, ((EntityReference)obj["mtctb_resourceid"]).Id);
+                query.Criteria.AddCondition("mtctb_resourceid", ConditionOperator.Equal, ((EntityReference)timesheet["mtctb_resourceid"]).Id);
                 foreach (Entity timePost in service.RetrieveMultiple(query).Entities)
                 {
                     Entity link = new Entity(mtctb_timeposting.EntityLogicalName, timePost.Id);
-                    link["mtctb_timesheetid"] = new EntityReference(mtctb_timesheet.EntityLogicalName, obj.Id);
+                    link["mtctb_timesheetid"] = new EntityReference(mtctb_timesheet.EntityLogicalName, timesheet.Id);
                     service.Update(link);
                 }
             }
@@ -52,15 +52,15 @@ namespace TimeNBillingTimeSheet.PlugIn
         public int GetTypeofCustomer(IOrganizationService service)
         {
            
-            QueryExpression taskQuery = new QueryExpression("mtctb_timeandbillingsettings");
-            taskQuery.ColumnSet = new ColumnSet(true);
-            EntityCollection tasks = service.RetrieveMultiple(taskQuery);
-            if (tasks.Entities.Count > 0)
+            QueryExpression settingsQuery = new QueryExpression("mtctb_timeandbillingsettings");
+            settingsQuery.ColumnSet = new ColumnSet(true);
+            EntityCollection settings = service.RetrieveMultiple(settingsQuery);
+            if (settings.Entities.Count > 0)
             {
 
-                if (tasks.Entities[0].Contains("mtctb_customertype"))
+                if (settings.Entities[0].Contains("mtctb_customertype"))
                 {
-                    return (tasks.Entities[0]["mtctb_customertype"] as OptionSetValue).Value;
+                    return (settings.Entities[0]["mtctb_customertype"] as OptionSetValue).Value;
                 }
             }
             return 0;

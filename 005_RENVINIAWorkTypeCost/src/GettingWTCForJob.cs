@@ -44,13 +44,13 @@ namespace RENVINIAWorkTypeCost
                     // value, and the same value must also be set on the customer record below.
                     if (((OptionSetValue)target["mtctb_billingtype"]).Value == 468780004)
                     {
-                        int customer = GetTypeofCustomer(service);
+                        int typeOfCustomer = GetTypeofCustomer(service);
                         // The customer type in the settings record picks which pair of customer
                         // lookups on the job is read. With 3, the mtctb_accounttnb and
                         // mtctb_contacttnb lookups are used against the mtctb_account and
                         // mtctb_contact sets. Any other value, including the 0 returned when no
                         // setting exists, uses the standard account and contact lookups.
-                        if (customer == 3)
+                        if (typeOfCustomer == 3)
                         {
                             if (target.Attributes.Contains("mtctb_accounttnb") && target["mtctb_accounttnb"] != null)
                             {

@@ -119,7 +119,7 @@ namespace RENVINIAWorkTypeCost
                             int intminJob = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
                                 .Where(t => t.mtctb_projectid.Id == ent.mtctb_projectid.Id).ToList().Sum(a => (a.mtctb_billablehours == null ? 0 : a.mtctb_billablehours.Value));
 
-                            int intminJob1 = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
+                            int intminJobNonBillable = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
                                 .Where(t => t.mtctb_projectid.Id == ent.mtctb_projectid.Id).ToList().Sum(a => (a.mtctb_nonbillablehours != null ? a.mtctb_nonbillablehours.Value : 0));
 
                               // Consumed hours are billable minus non-billable minutes, divided by
@@ -128,7 +128,7 @@ namespace RENVINIAWorkTypeCost
                               mtctb_project subJob = new Xrm.mtctb_project()
                             {
                                 Id = ent.mtctb_projectid.Id,
-                                mtctb_consumedhours = ((Convert.ToDecimal(intminJob) - Convert.ToDecimal(intminJob1))) / 60
+                                mtctb_consumedhours = ((Convert.ToDecimal(intminJob) - Convert.ToDecimal(intminJobNonBillable))) / 60
                             };
                             service.Update(subJob);
                             tracer.Trace("Job  consumedhours has been updated");
@@ -143,12 +143,12 @@ namespace RENVINIAWorkTypeCost
                             // 90 billable and 0 non-billable minutes give 1.5 hours.
                             int intminTask = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
                                 .Where(t => t.mtctb_projecttaskid.Id == ent.mtctb_projecttaskid.Id).ToList().Sum(a => (a.mtctb_billablehours == null ? 0 : a.mtctb_billablehours.Value));
-                            int intminTask1 = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
+                            int intminTaskNonBillable = xrm.mtctb_timepostingSet.Where(a => a.statuscode == new OptionSetValue(2))
                                 .Where(t => t.mtctb_projecttaskid.Id == ent.mtctb_projecttaskid.Id).ToList().Sum(a => (a.mtctb_nonbillablehours == null ? 0 : a.mtctb_nonbillablehours.Value));
                               mtctb_projecttask subTask = new Xrm.mtctb_projecttask()
                         {
                             Id = ent.mtctb_projecttaskid.Id,
-                            mtctb_consumedhours = ((Convert.ToDecimal(intminTask) - Convert.ToDecimal(intminTask1))) / 60
+                            mtctb_consumedhours = ((Convert.ToDecimal(intminTask) - Convert.ToDecimal(intminTaskNonBillable))) / 60
                         };
                             service.Update(subTask);
                             tracer.Trace("JobTask consumedhours has been updated");
