@@ -293,7 +293,7 @@ namespace DorbeNia
         {
 
             // Tasks are ordered by name, so baseline items are created in that order.
-            string f20 = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+            string fetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
 
                 <entity name='mtctb_projecttask'>
 
@@ -327,11 +327,11 @@ namespace DorbeNia
 
 
 
-            EntityCollection jobTaskIds = service.RetrieveMultiple(new FetchExpression(f20));
+            EntityCollection jobTasks = service.RetrieveMultiple(new FetchExpression(fetchXml));
 
 
 
-            return jobTaskIds;
+            return jobTasks;
 
         }
 
@@ -343,7 +343,7 @@ namespace DorbeNia
 
         {
 
-            string f20 = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+            string fetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
 
                 <entity name='mtctb_jobtaskresource'>
 
@@ -373,7 +373,7 @@ namespace DorbeNia
 
 
 
-            EntityCollection resource = service.RetrieveMultiple(new FetchExpression(f20));
+            EntityCollection resource = service.RetrieveMultiple(new FetchExpression(fetchXml));
 
 
 
@@ -391,7 +391,7 @@ namespace DorbeNia
 
             // Both link-entities filter on the same project, so only dependencies whose from-task
             // and to-task both belong to this project are returned.
-            string f20 = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+            string fetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
 
               <entity name='mtctb_jobtaskdependencie'>
 
@@ -429,7 +429,7 @@ namespace DorbeNia
 
 
 
-            EntityCollection entities = service.RetrieveMultiple(new FetchExpression(f20));
+            EntityCollection entities = service.RetrieveMultiple(new FetchExpression(fetchXml));
 
 
 
@@ -449,7 +449,7 @@ namespace DorbeNia
 
         {
 
-            string f20 = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+            string fetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
 
               <entity name='mtctb_baselinedependencie'>
 
@@ -487,7 +487,7 @@ namespace DorbeNia
 
 
 
-            EntityCollection entities = service.RetrieveMultiple(new FetchExpression(f20));
+            EntityCollection entities = service.RetrieveMultiple(new FetchExpression(fetchXml));
 
 
 
@@ -515,7 +515,7 @@ namespace DorbeNia
 
         {
 
-            string f20 = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+            string fetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
 
                     <entity name='mtctb_estimatelineitems'>
 
@@ -551,7 +551,7 @@ namespace DorbeNia
 
 
 
-            EntityCollection entities = service.RetrieveMultiple(new FetchExpression(f20));
+            EntityCollection entities = service.RetrieveMultiple(new FetchExpression(fetchXml));
 
             if (entities.Entities.Count > 0)
 
@@ -578,15 +578,15 @@ namespace DorbeNia
 
         {
 
-            Entity entities = service.Retrieve("mtctb_estimatelineitems", BLid, new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "mtctb_projecttaskid" }));
+            Entity baseline = service.Retrieve("mtctb_estimatelineitems", BLid, new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "mtctb_projecttaskid" }));
 
 
 
-            if (entities != null)
+            if (baseline != null)
 
             {
 
-                return entities.Attributes.Contains("mtctb_projecttaskid") ? entities.GetAttributeValue<EntityReference>("mtctb_projecttaskid").Id : Guid.Empty;
+                return baseline.Attributes.Contains("mtctb_projecttaskid") ? baseline.GetAttributeValue<EntityReference>("mtctb_projecttaskid").Id : Guid.Empty;
 
             }
 

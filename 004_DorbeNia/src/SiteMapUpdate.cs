@@ -30,7 +30,7 @@ namespace DorbeNia
             ITracingService trace = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
             // Re-reads the full record so the customer type is present even when the update
             // message did not carry it in its target.
-            Entity timesheettemplate = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(true));
+            Entity settings = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(true));
             // The image must be registered under the exact name "PreImage"; without it every update
             // passes the change check below, as if the value had been empty before.
             Entity preImage = context.PreEntityImages.Contains("PreImage") ? context.PreEntityImages["PreImage"] : null;
@@ -47,11 +47,11 @@ namespace DorbeNia
                         // unchanged can be skipped.
                         existingValue = ((OptionSetValue)preImage["mtctb_customertype"]).Value;
                     }
-                    if (timesheettemplate.Attributes.Contains("mtctb_customertype") && timesheettemplate.Attributes["mtctb_customertype"] != null)
+                    if (settings.Attributes.Contains("mtctb_customertype") && settings.Attributes["mtctb_customertype"] != null)
                     {
-                        bool isTrue = false;                       
+                        bool isSiteMapChanged = false;                       
                         XmlNode innerNode = null;
-                        int currentValue = ((OptionSetValue)timesheettemplate["mtctb_customertype"]).Value;
+                        int currentValue = ((OptionSetValue)settings["mtctb_customertype"]).Value;
                         // Create always proceeds, while update proceeds when the new value differs
                         // from the prior one, including an update that first sets it from empty.
                         if ((existingValue != currentValue && context.MessageName.ToLower() =="update") || context.MessageName.ToLower() == "create")
@@ -110,7 +110,7 @@ namespace DorbeNia
                                                                 if (node.Attributes["Id"].Value == "Customers")
                                                                 {
                                                                     node.InnerXml = "<SubArea Id='nav_accts' Entity='mtctb_account' DescriptionResourceId='Account_SubArea_Description' /><SubArea Id='nav_conts' Entity='mtctb_contact' DescriptionResourceId='Contact_SubArea_Description' />";
-                                                                    isTrue = true;
+                                                                    isSiteMapChanged = true;
                                                                 }
                                                                 if (node.Attributes["Id"].Value == "Sales")
                                                                 {
@@ -123,14 +123,14 @@ namespace DorbeNia
                                                                         // mtctb_invoice in every branch.
                                                                         if (innerNode.Attributes["Id"].Value == "mtctb_invoice")
                                                                         {
-                                                                            innerNode.Attributes["Entity"].Value = "mtctb_invoice"; isTrue = true;
+                                                                            innerNode.Attributes["Entity"].Value = "mtctb_invoice"; isSiteMapChanged = true;
                                                                         }
                                                                     }
                                                                 }
                                                                 if (node.Attributes["Id"].Value == "TimeandBilling")
                                                                 {
                                                                     node.InnerXml = "<SubArea Id='nav_dashboards' ResourceId='Homepage_Dashboards' Icon='/_imgs/area/18_home.gif' DescriptionResourceId='Dashboards_Description' Url='dashboards/dashboard.aspx?dashboardId=%7bbf5bafff-7a4a-e211-ad3c-000c296ce866%7d&amp;dashboardType=1030&amp;pagemode=iframe' GetStartedPanePath='Dashboards_Web_User_Visor.html' GetStartedPanePathAdmin='Dashboards_Web_Admin_Visor.html' GetStartedPanePathOutlook='Dashboards_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Dashboards_Outlook_Admin_Visor.html'  /><SubArea Id='mtctb_mycalender' Url='$webresource:cp_/ResourceCalendar/Html/ResourceCalendar.Html' Icon='$webresource:mtctb_Timenbilling/Images/Calendar.png' Title='Resource Calendar'  /><SubArea Id='mtctb_TimePosting' Url='$webresource:mtctb_timeandbilling/Timeposting.hmtl' Icon='$webresource:mtctb_timeandbilling/images/extntimeposting.png' Title='Time Posting'  /><SubArea Id='mtctb_project' Entity='mtctb_project'  /><SubArea Id='mtctb_projecttask' Entity='mtctb_projecttask'  /><SubArea Id='mtctb_expense' Entity='mtctb_expense'  /><SubArea Id='mtctb_timesheet' Entity='mtctb_timesheet'  />";
-                                                                    isTrue = true;
+                                                                    isSiteMapChanged = true;
                                                                 }
                                                             }
                                                             else if (currentValue == 2)
@@ -138,7 +138,7 @@ namespace DorbeNia
                                                                 if (node.Attributes["Id"].Value == "Customers")
                                                                 {
                                                                     node.InnerXml = "<SubArea Id='nav_accts' Entity='account' DescriptionResourceId='Account_SubArea_Description' GetStartedPanePath='Accounts_Web_User_Visor.html' GetStartedPanePathAdmin='Accounts_Web_Admin_Visor.html' GetStartedPanePathOutlook='Accounts_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Accounts_Outlook_Admin_Visor.html' /><SubArea Id='nav_conts' Entity='contact' DescriptionResourceId='Contact_SubArea_Description' GetStartedPanePath='Contacts_Web_User_Visor.html' GetStartedPanePathAdmin='Contacts_Web_Admin_Visor.html' GetStartedPanePathOutlook='Contacts_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Contacts_Outlook_Admin_Visor.html' />";
-                                                                    isTrue = true;
+                                                                    isSiteMapChanged = true;
                                                                 }
                                                                 if (node.Attributes["Id"].Value == "Sales")
                                                                 {
@@ -148,14 +148,14 @@ namespace DorbeNia
                                                                         innerNode = (XmlNode)xiN;
                                                                         if (innerNode.Attributes["Id"].Value == "mtctb_invoice")
                                                                         {
-                                                                            innerNode.Attributes["Entity"].Value = "invoice"; isTrue = true;
+                                                                            innerNode.Attributes["Entity"].Value = "invoice"; isSiteMapChanged = true;
                                                                         }
                                                                     }
                                                                 }
                                                                 if (node.Attributes["Id"].Value == "TimeandBilling")
                                                                 {
                                                                     node.InnerXml = "<SubArea Id='nav_dashboards' ResourceId='Homepage_Dashboards' Icon='/_imgs/area/18_home.gif' DescriptionResourceId='Dashboards_Description' Url='dashboards/dashboard.aspx?dashboardId=%7bbf5bafff-7a4a-e211-ad3c-000c296ce866%7d&amp;dashboardType=1030&amp;pagemode=iframe' GetStartedPanePath='Dashboards_Web_User_Visor.html' GetStartedPanePathAdmin='Dashboards_Web_Admin_Visor.html' GetStartedPanePathOutlook='Dashboards_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Dashboards_Outlook_Admin_Visor.html'  /><SubArea Id='mtctb_mycalender' Url='$webresource:cp_/ResourceCalendar/Html/ResourceCalendar.Html' Icon='$webresource:mtctb_Timenbilling/Images/Calendar.png' Title='Resource Calendar'  /><SubArea Id='mtctb_TimePosting' Url='$webresource:mtctb_timeandbilling/Timeposting.hmtl' Icon='$webresource:mtctb_timeandbilling/images/extntimeposting.png' Title='Time Posting'  /><SubArea Id='mtctb_project' Entity='mtctb_project' /><SubArea Id='mtctb_projecttask' Entity='mtctb_projecttask' /><SubArea Id='mtctb_case' Entity='incident' /><SubArea Id='mtctb_expense' Entity='mtctb_expense' /><SubArea Id='mtctb_timesheet' Entity='mtctb_timesheet' />";
-                                                                    isTrue = true;
+                                                                    isSiteMapChanged = true;
                                                                 }
                                                             }
                                                             else if (currentValue == 1)
@@ -163,7 +163,7 @@ namespace DorbeNia
                                                                 if (node.Attributes["Id"].Value == "Customers")
                                                                 {
                                                                     node.InnerXml = "<SubArea Id='nav_accts' Entity='account' DescriptionResourceId='Account_SubArea_Description' GetStartedPanePath='Accounts_Web_User_Visor.html' GetStartedPanePathAdmin='Accounts_Web_Admin_Visor.html' GetStartedPanePathOutlook='Accounts_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Accounts_Outlook_Admin_Visor.html' /><SubArea Id='nav_conts' Entity='contact' DescriptionResourceId='Contact_SubArea_Description' GetStartedPanePath='Contacts_Web_User_Visor.html' GetStartedPanePathAdmin='Contacts_Web_Admin_Visor.html' GetStartedPanePathOutlook='Contacts_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Contacts_Outlook_Admin_Visor.html' />";
-                                                                    isTrue = true;
+                                                                    isSiteMapChanged = true;
                                                                 }
                                                                 if (node.Attributes["Id"].Value == "Sales")
                                                                 {
@@ -173,14 +173,14 @@ namespace DorbeNia
                                                                         innerNode = (XmlNode)xiN;
                                                                         if (innerNode.Attributes["Id"].Value == "mtctb_invoice")
                                                                         {
-                                                                            innerNode.Attributes["Entity"].Value = "invoice"; isTrue = true;
+                                                                            innerNode.Attributes["Entity"].Value = "invoice"; isSiteMapChanged = true;
                                                                         }
                                                                     }
                                                                 }
                                                                 if (node.Attributes["Id"].Value == "TimeandBilling")
                                                                 {
                                                                     node.InnerXml = "<SubArea Id='nav_dashboards' ResourceId='Homepage_Dashboards' Icon='/_imgs/area/18_home.gif' DescriptionResourceId='Dashboards_Description' Url='dashboards/dashboard.aspx?dashboardId=%7bbf5bafff-7a4a-e211-ad3c-000c296ce866%7d&amp;dashboardType=1030&amp;pagemode=iframe' GetStartedPanePath='Dashboards_Web_User_Visor.html' GetStartedPanePathAdmin='Dashboards_Web_Admin_Visor.html' GetStartedPanePathOutlook='Dashboards_Outlook_User_Visor.html' GetStartedPanePathAdminOutlook='Dashboards_Outlook_Admin_Visor.html'  /><SubArea Id='mtctb_mycalender' Url='$webresource:cp_/ResourceCalendar/Html/ResourceCalendar.Html' Icon='$webresource:mtctb_Timenbilling/Images/Calendar.png' Title='Resource Calendar' /><SubArea Id='mtctb_TimePosting' Url='$webresource:mtctb_timeandbilling/Timeposting.hmtl' Icon='$webresource:mtctb_timeandbilling/images/extntimeposting.png' Title='Time Posting'  /><SubArea Id='mtctb_project' Entity='mtctb_project'  /><SubArea Id='mtctb_projecttask' Entity='mtctb_projecttask'  /><SubArea Id='mtctb_case' Entity='incident'  /><SubArea Id='mtctb_expense' Entity='mtctb_expense'  /><SubArea Id='mtctb_timesheet' Entity='mtctb_timesheet'  />";
-                                                                    isTrue = true;
+                                                                    isSiteMapChanged = true;
                                                                 }
                                                             }
 
@@ -201,7 +201,7 @@ namespace DorbeNia
                             // The sitemap is saved only if at least one group or sub-area was
                             // rewritten. Any other type value, such as 0, saves nothing here but
                             // still goes on to the view update.
-                            if (isTrue)
+                            if (isSiteMapChanged)
                             {
                                 entity["sitemapxml"] = siteMapXml.OuterXml.ToString();
                                 service.Update(entity);

@@ -114,21 +114,21 @@ namespace DorbeNia
             // Root task templates go first, then each child template once its parent is listed,
             // so every parent is created before its children look it up. Children whose parent
             // is not among the templates come last.
-            var tasklisttemp = tasklist.Where(a => a.mtctb_ParentJobTaskTemplate == null).ToList();
+            var orderedtasklist = tasklist.Where(a => a.mtctb_ParentJobTaskTemplate == null).ToList();
 
-            var tasklisttemp1 = tasklist.Where(a => a.mtctb_ParentJobTaskTemplate != null).ToList();
-            while (tasklisttemp1.Count > 0)
+            var childtasklist = tasklist.Where(a => a.mtctb_ParentJobTaskTemplate != null).ToList();
+            while (childtasklist.Count > 0)
             {
-                var parentlisted = tasklisttemp1.Where(a => tasklisttemp.Any(p => p.Id == a.mtctb_ParentJobTaskTemplate.Id)).ToList();
+                var parentlisted = childtasklist.Where(a => orderedtasklist.Any(p => p.Id == a.mtctb_ParentJobTaskTemplate.Id)).ToList();
                 if (parentlisted.Count == 0)
-                    parentlisted = tasklisttemp1;
-                tasklisttemp.AddRange(parentlisted);
-                tasklisttemp1 = tasklisttemp1.Except(parentlisted).ToList();
+                    parentlisted = childtasklist;
+                orderedtasklist.AddRange(parentlisted);
+                childtasklist = childtasklist.Except(parentlisted).ToList();
             }
             // Entries use the form "templateId|newTaskId". Later lookups split on '|' to map a
             // template id to the job task created from it.
             var tasklistoldnew = new List<string>();
-            foreach (mtctb_jobtasktemplate tasklistrecord in tasklisttemp)
+            foreach (mtctb_jobtasktemplate tasklistrecord in orderedtasklist)
             {
 
                 var jobtasktoResult = new mtctb_projecttask();

@@ -62,26 +62,26 @@ namespace DorbeNia
                                     int onlyMonth = ((DateTime)timePostdate).Month;
                                     int onlyYear = ((DateTime)timePostdate).Year;
 
-                                    int nonDate = currentDate.Day;
-                                    int nonMonth = currentDate.Month;
-                                    int nonYear = currentDate.Year;
+                                    int currentDay = currentDate.Day;
+                                    int currentMonth = currentDate.Month;
+                                    int currentYear = currentDate.Year;
                                     Boolean isFutureDate = false;
 
-                                    if (onlyYear == nonYear)
+                                    if (onlyYear == currentYear)
                                     {
-                                        if (onlyMonth == nonMonth)
+                                        if (onlyMonth == currentMonth)
                                         {
-                                            if (onlyDate > nonDate)
+                                            if (onlyDate > currentDay)
                                             {
                                                 isFutureDate = true;
                                             }
                                         }
-                                        else if (onlyMonth > nonMonth)
+                                        else if (onlyMonth > currentMonth)
                                         {
                                             isFutureDate = true;
                                         }
                                     }
-                                    else if (onlyYear > nonYear)
+                                    else if (onlyYear > currentYear)
                                     {
                                         isFutureDate = true;
                                     }
@@ -239,7 +239,7 @@ namespace DorbeNia
                     Boolean isBillableChanged = false;
                     Boolean isActualBillableChanged = false;
                     Boolean isNonBillableChanged = false;
-                    Entity target1 = context.InputParameters["Target"] as Entity;
+                    Entity target = context.InputParameters["Target"] as Entity;
 
                     if (context.PreEntityImages.Contains("preimage"))
                     {
@@ -249,20 +249,20 @@ namespace DorbeNia
                         preActBillable = (preImageValues.Attributes.Contains("mtctb_actualbillablehours")) ? Convert.ToInt32(preImageValues["mtctb_actualbillablehours"]) : 0;
                         preBillable = (preImageValues.Attributes.Contains("mtctb_billablehours")) ? Convert.ToInt32(preImageValues["mtctb_billablehours"]) : 0;
 
-                        nonBillable = (target1.Attributes.Contains("mtctb_nonbillablehours")) ? Convert.ToInt32(((target1["mtctb_nonbillablehours"])).ToString()) : 0;
-                        actualBillablehours = (target1.Attributes.Contains("mtctb_actualbillablehours")) ? Convert.ToInt32(((target1["mtctb_actualbillablehours"])).ToString()) : 0;
-                        totHours = (target1.Attributes.Contains("mtctb_billablehours")) ? Convert.ToInt32(((target1["mtctb_billablehours"])).ToString()) : 0;
+                        nonBillable = (target.Attributes.Contains("mtctb_nonbillablehours")) ? Convert.ToInt32(((target["mtctb_nonbillablehours"])).ToString()) : 0;
+                        actualBillablehours = (target.Attributes.Contains("mtctb_actualbillablehours")) ? Convert.ToInt32(((target["mtctb_actualbillablehours"])).ToString()) : 0;
+                        totHours = (target.Attributes.Contains("mtctb_billablehours")) ? Convert.ToInt32(((target["mtctb_billablehours"])).ToString()) : 0;
 
 
-                        if (preImageValues.Attributes.Contains("mtctb_nonbillablehours") && target1.Attributes.Contains("mtctb_nonbillablehours"))
+                        if (preImageValues.Attributes.Contains("mtctb_nonbillablehours") && target.Attributes.Contains("mtctb_nonbillablehours"))
                             if (nonBillable != preNonBillable)
                                 isNonBillableChanged = true;
 
-                        if (preImageValues.Attributes.Contains("mtctb_actualbillablehours") && target1.Attributes.Contains("mtctb_actualbillablehours"))
+                        if (preImageValues.Attributes.Contains("mtctb_actualbillablehours") && target.Attributes.Contains("mtctb_actualbillablehours"))
                             if (actualBillablehours != preActBillable)
                                 isActualBillableChanged = true;
 
-                        if (preImageValues.Attributes.Contains("mtctb_billablehours") && target1.Attributes.Contains("mtctb_billablehours"))
+                        if (preImageValues.Attributes.Contains("mtctb_billablehours") && target.Attributes.Contains("mtctb_billablehours"))
                             if (totHours != preBillable)
                                 isBillableChanged = true;
 
@@ -273,34 +273,34 @@ namespace DorbeNia
                             var actualNonBillable = 0;
                             if (isActualBillableChanged && isNonBillableChanged && isBillableChanged == false)
                             {
-                                actualBillable = Convert.ToInt32((((target1.Attributes["mtctb_actualbillablehours"]))).ToString());
-                                actualNonBillable = Convert.ToInt32((((target1.Attributes["mtctb_nonbillablehours"]))).ToString());
+                                actualBillable = Convert.ToInt32((((target.Attributes["mtctb_actualbillablehours"]))).ToString());
+                                actualNonBillable = Convert.ToInt32((((target.Attributes["mtctb_nonbillablehours"]))).ToString());
                             }
                             if (isActualBillableChanged && (isNonBillableChanged == false))
                             {
-                                actualBillable = Convert.ToInt32((((target1.Attributes["mtctb_actualbillablehours"]))).ToString());
+                                actualBillable = Convert.ToInt32((((target.Attributes["mtctb_actualbillablehours"]))).ToString());
                                 actualNonBillable = preNonBillable;
                             }
                             if ((isActualBillableChanged == false) && isNonBillableChanged)
                             {
                                 actualBillable = preActBillable;
-                                actualNonBillable = Convert.ToInt32((((target1.Attributes["mtctb_nonbillablehours"]))).ToString());
+                                actualNonBillable = Convert.ToInt32((((target.Attributes["mtctb_nonbillablehours"]))).ToString());
                             }
                             if (isBillableChanged == true && isActualBillableChanged == false && isNonBillableChanged == false)
                             {
-                                actualBillable = Convert.ToInt32((((target1.Attributes["mtctb_billablehours"]))).ToString());
+                                actualBillable = Convert.ToInt32((((target.Attributes["mtctb_billablehours"]))).ToString());
                                 actualNonBillable = 0;
                             }
                             if (isNonBillableChanged && isBillableChanged != false && isActualBillableChanged)
                             {
-                                actualBillable = Convert.ToInt32((((target1.Attributes["mtctb_actualbillablehours"]))).ToString());
-                                actualNonBillable = Convert.ToInt32((((target1.Attributes["mtctb_nonbillablehours"]))).ToString());
+                                actualBillable = Convert.ToInt32((((target.Attributes["mtctb_actualbillablehours"]))).ToString());
+                                actualNonBillable = Convert.ToInt32((((target.Attributes["mtctb_nonbillablehours"]))).ToString());
                             }
 
                             actualHours = actualBillable + actualNonBillable;
-                            target1["mtctb_actualbillablehours"] = actualBillable;
-                            target1["mtctb_nonbillablehours"] = actualNonBillable;
-                            target1["mtctb_billablehours"] = actualHours;
+                            target["mtctb_actualbillablehours"] = actualBillable;
+                            target["mtctb_nonbillablehours"] = actualNonBillable;
+                            target["mtctb_billablehours"] = actualHours;
                         }
                     }
 
