@@ -56,7 +56,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 // Value of the Active state.
                                 setState.State = new OptionSetValue(0);
                                 // Status of the Active state. Required argument.
-                                setState.Status = new OptionSetValue(1);
+                                setState.Status = new OptionSetValue((int)Xrm.mtctb_billinglineitems_StatusCode.Active);
                                service.Execute(setState);
                             }
                             

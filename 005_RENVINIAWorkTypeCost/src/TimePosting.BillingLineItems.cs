@@ -326,7 +326,7 @@ namespace RENVINIAWorkTypeCost
                                         }
                                     }
                                     // Reached when blihrs is exactly 0; a negative value cannot
-                                    // happen because of the check at 165.
+                                    // happen because of the TimepostHrs <= BLITimepostHrs check above.
                                     service.Delete(mtctb_billinglineitems.EntityLogicalName, bli.Id);
                                 }
                             }
