@@ -78,7 +78,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 if (billingLineItem.Contains("mtctb_perhourcost") && billingLineItem.Attributes["mtctb_perhourcost"] != null)
                                 {
                                     invProduct.Attributes["mtctb_priceperunit"] = billingLineItem.Attributes["mtctb_perhourcost"];
-                                    perhourcost = Convert.ToDecimal(((Money)billingLineItem.Attributes["mtctb_perhourcost"]).Value);
+                                    perhourcost = ((Money)billingLineItem.Attributes["mtctb_perhourcost"]).Value;
                                     tracingService.Trace("per hour cost " + perhourcost);
                                 }
                                 // This check comes after the per-hour cost, so a fixed cost, when
@@ -87,7 +87,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 if (billingLineItem.Contains("mtctb_fixedcost") && billingLineItem.Attributes["mtctb_fixedcost"] != null)
                                 {
                                     invProduct.Attributes["mtctb_priceperunit"] = billingLineItem.Attributes["mtctb_fixedcost"];
-                                    perhourcost = Convert.ToDecimal(((Money)billingLineItem.Attributes["mtctb_fixedcost"]).Value);
+                                    perhourcost = ((Money)billingLineItem.Attributes["mtctb_fixedcost"]).Value;
                                     tracingService.Trace("Price per unit " + perhourcost);
                                 }
                                 // Without total hours the quantity becomes 1, and so do the hours
@@ -169,7 +169,7 @@ namespace TimeAndBillingCustomEntities.PlugIn
                                 if (expense.Contains("mtctb_amount") && expense.Attributes["mtctb_amount"] != null)
                                 {
                                     invProduct.Attributes["mtctb_priceperunit"] = expense.Attributes["mtctb_amount"];
-                                    amount = Convert.ToDecimal(((Money)expense.Attributes["mtctb_amount"]).Value);
+                                    amount = ((Money)expense.Attributes["mtctb_amount"]).Value;
                                 }
                                 invProduct.Attributes["mtctb_volumediscountamount"] = new Money(0);
                                 invProduct.Attributes["mtctb_manualdiscountamount"] = new Money(0);

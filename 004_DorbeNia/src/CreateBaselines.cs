@@ -223,7 +223,7 @@ namespace DorbeNia
                     // For example, a start of 1st 08:00 and an end of 3rd 20:00 give 2.5. If an
                     // end date comes before its start date, the value is negative. If both dates
                     // are missing, both default to the current time and the result is about 0.
-                    estimateLI["mtctb_days"] = Convert.ToDouble((eDate - sDate).TotalDays);
+                    estimateLI["mtctb_days"] = (eDate - sDate).TotalDays;
 
                     estimateLI["mtctb_estimateid"] = new EntityReference(forecast.LogicalName, forecast.Id);
 

@@ -203,7 +203,7 @@ namespace DorbeNia
                             // still goes on to the view update.
                             if (isSiteMapChanged)
                             {
-                                entity["sitemapxml"] = siteMapXml.OuterXml.ToString();
+                                entity["sitemapxml"] = siteMapXml.OuterXml;
                                 service.Update(entity);
                                 trace.Trace("sitemap is updated");
                                 service.Execute(new PublishXmlRequest { ParameterXml = "<importexportxml><sitemaps><sitemap>{" + entity.Id + "}</sitemap></sitemaps></importexportxml>" });

@@ -185,7 +185,7 @@ namespace DorbeNia
                     // without a parent link.
                     for (int i = 0; i < tasklistoldnew.Count; i++)
                     {
-                        if (tasklistrecord.mtctb_ParentJobTaskTemplate.Id.ToString() == tasklistoldnew[i].Split('|')[0].ToString())
+                        if (tasklistrecord.mtctb_ParentJobTaskTemplate.Id.ToString() == tasklistoldnew[i].Split('|')[0])
                         {
                             jobtasktoResult.mtctb_ParentJobTask = new EntityReference("mtctb_projecttask", new Guid(tasklistoldnew[i].Split('|')[1]));
                         }
@@ -242,11 +242,11 @@ namespace DorbeNia
                 // Ends of a dependency that match no copied task stay unset on the new dependency.
                 for (int i = 0; i < tasklistoldnew.Count; i++)
                 {
-                    if (taskdependencyfromtemplate.mtctb_From.Id.ToString() == tasklistoldnew[i].Split('|')[0].ToString())
+                    if (taskdependencyfromtemplate.mtctb_From.Id.ToString() == tasklistoldnew[i].Split('|')[0])
                     {
                         actualdependency.mtctb_From = new EntityReference("mtctb_projecttask", new Guid(tasklistoldnew[i].Split('|')[1]));
                     }
-                    if (taskdependencyfromtemplate.mtctb_To.Id.ToString() == tasklistoldnew[i].Split('|')[0].ToString())
+                    if (taskdependencyfromtemplate.mtctb_To.Id.ToString() == tasklistoldnew[i].Split('|')[0])
                     {
                         actualdependency.mtctb_To = new EntityReference("mtctb_projecttask", new Guid(tasklistoldnew[i].Split('|')[1]));
                     }

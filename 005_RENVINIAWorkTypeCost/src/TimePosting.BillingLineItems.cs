@@ -259,7 +259,7 @@ namespace RENVINIAWorkTypeCost
                             // Converts stored hours to minutes so they can be compared with the
                             // time entry's actual billable amount, which is used without
                             // conversion. Example: 1.5 hours on the line gives 90.
-                            BLITimepostHrs = Convert.ToDecimal(actBLITimepostHrs * 60);
+                            BLITimepostHrs = actBLITimepostHrs * 60;
                         }
 
                         // When the entry is larger than the line's remaining amount, nothing
@@ -276,11 +276,11 @@ namespace RENVINIAWorkTypeCost
 
                                 Entity bliRecord = new Entity(mtctb_billinglineitems.EntityLogicalName);
                                 bliRecord.Id = bli.Id;
-                                bliRecord[mtctb_billinglineitems.Fields.mtctb_totalhours] = Convert.ToDecimal(blihrs / 60);
+                                bliRecord[mtctb_billinglineitems.Fields.mtctb_totalhours] = blihrs / 60;
                                 // The context-tracked copy is changed too, because
                                 // UpdateObject/SaveChanges below send bli, not bliRecord.
                                 // bliRecord is never sent.
-                                bli[mtctb_billinglineitems.Fields.mtctb_totalhours] = Convert.ToDecimal(blihrs / 60);
+                                bli[mtctb_billinglineitems.Fields.mtctb_totalhours] = blihrs / 60;
 
                                 Entity ent = new Entity(mtctb_timeposting.EntityLogicalName);
                                 ent.Id = Timepost.Id;
