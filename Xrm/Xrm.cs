@@ -1,5 +1,5 @@
 // Early-bound types of the organization's entities, in the form the code generator gives them,
-// holding only the members that the plug-ins of 002 to 005 call.
+// holding only the members that the plug-ins of all but InvoicePrint.Plugin call.
 using System;
 using System.Linq;
 using Microsoft.Xrm.Sdk;

@@ -27,7 +27,8 @@ namespace PluginTests
         }
 
         /// <summary>
-        /// The licensing record of a folder's check: prefix lantebex (002, 004) or mtc (003, 005);
+        /// The licensing record of a folder's check: prefix lantebex (TimeAndBillingCustomEntities.PlugIn,
+        /// DorbeNia) or mtc (TimeNBillingTimeSheet.PlugIn, RENVINIAWorkTypeCost);
         /// a null flag leaves the validity attribute out.
         /// </summary>
         public static Entity Licence(string prefix, bool? valid = true)
