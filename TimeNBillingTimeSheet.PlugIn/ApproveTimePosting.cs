@@ -115,7 +115,7 @@ namespace TimeNBillingTimeSheet.PlugIn
                                 // collection while state changes are issued.
                                 foreach (var timePost in entityCollection.Entities.ToList())
                                 {
-                                	//Don't update already posted records -Code Review #3964	
+                                	//Don't update already posted records
 									if(((OptionSetValue)timePost["statuscode"]).Value != 2)
 									{
 										// Each posting is set to state 1, status 2; ones already
@@ -129,7 +129,7 @@ namespace TimeNBillingTimeSheet.PlugIn
                                 }
                             }
                         }
-                        //timeposting approve
+                        //timesheet reopen
                         if (state == 0 && status == 1)
                         {
                             var userSettings = crm.UserSettingsSet.Where(us => us.SystemUserId.Id == context.UserId).FirstOrDefault();
