@@ -227,8 +227,8 @@ namespace DorbeNia
                 </link-entity>
               </entity>
             </fetch>";
-            var request = string.Format(fetchtemplatedependency, tasklist[0].mtctb_jobtemplate.Id);
-            EntityCollection taskdependencylist = service.RetrieveMultiple(new FetchExpression(request));
+            var fetchXml = string.Format(fetchtemplatedependency, tasklist[0].mtctb_jobtemplate.Id);
+            EntityCollection taskdependencylist = service.RetrieveMultiple(new FetchExpression(fetchXml));
 
             foreach (mtctb_jobtasktemplatedependency taskdependencyfromtemplate in taskdependencylist.Entities)
             {
